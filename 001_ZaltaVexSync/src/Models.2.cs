@@ -13,7 +13,7 @@ public enum SyncItemKind { Property, Inspection }
 /// One thing the two sides disagree about, with enough detail to put a sentence in front of the
 /// technician and let them decide. The Guids are cross-device identities taken from the manifest.
 /// </summary>
-public sealed class SyncItem
+public sealed partial class SyncItem
 {
     /// <summary>
     /// The order of the enum values decides sort order: properties are listed before inspections.

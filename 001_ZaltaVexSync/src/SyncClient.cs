@@ -96,8 +96,8 @@ public sealed class SyncClient : IDisposable
                 // finish or be cancelled by the shared deadline.
                 return new SyncClient(http, info.Token, new Uri($"https://{host}:{info.Port}/"))
                 {
-                    DesktopName = hello.Name,
-                    DesktopAppVersion = hello.App,
+                    DesktopName = hello.DesktopName,
+                    DesktopAppVersion = hello.AppVersion,
                     ConnectedHost = host,
                 };
             }

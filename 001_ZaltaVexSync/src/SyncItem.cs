@@ -1,21 +1,7 @@
 namespace ZaltaVex.Sync;
 
-public sealed class SyncItem
+public sealed partial class SyncItem
 {
-    public SyncItemKind Kind { get; init; }
-    public Guid Guid { get; init; }
-    /// <summary>For an inspection, the property it belongs to.</summary>
-    public Guid PropertyGuid { get; init; }
-    public string Title { get; init; } = "";
-    /// <summary>Second line of context, for example the property address an inspection belongs to.</summary>
-    public string Detail { get; init; } = "";
-    public SyncState State { get; init; }
-    public DateTime? LocalUpdatedUtc { get; init; }
-    public DateTime? RemoteUpdatedUtc { get; init; }
-    public string LocalSummary { get; init; } = "";
-    public string RemoteSummary { get; init; } = "";
-    public SyncChoice Choice { get; set; }
-
     /// <summary>
     /// Keep-both is only offered for inspections present on both sides; properties can only take
     /// one copy.
