@@ -57,7 +57,7 @@ public sealed class CalendarPage : UserControl
         // A small legend along the bottom.
         var legend = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, BackColor = Ui.Pale, Padding = new Padding(0, 10, 0, 0) };
         foreach (string type in new[] { "Entry", "Routine", "Exit", "Custom" })
-            legend.Controls.Add(new PillLabel(type, Ui.TypeColours(type).fg, Ui.TypeColours(type).tint) { Margin = new Padding(0, 0, 8, 0) });
+            legend.Controls.Add(new PillLabel(type, Ui.TypeColours(type).Fore, Ui.TypeColours(type).Back) { Margin = new Padding(0, 0, 8, 0) });
 
         var holder = new RoundedPanel { Dock = DockStyle.Fill, Padding = new Padding(14) };
         holder.Controls.Add(calendar);

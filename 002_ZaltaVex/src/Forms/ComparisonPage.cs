@@ -79,7 +79,7 @@ public sealed class ComparisonPage : UserControl
             // so paging in it can reach photos beyond the first 30.
             foreach(var e in evidence.Take(30)){var card=new PhotoCard(e,false){Width=column.Width-40};card.Open+=()=>{using var viewer=new PhotoViewer(evidence,evidence.IndexOf(e));viewer.ShowDialog(FindForm()!);};stack.Controls.Add(card);}
             if(evidence.Count==0)stack.Controls.Add(new Label{Text="No matching photos for this date.",AutoSize=true,MaximumSize=new Size(240,0),ForeColor=Ui.Muted,Margin=new Padding(4,8,0,0)});
-            column.Controls.Add(stack);var header=new Panel{Dock=DockStyle.Top,Height=56,BackColor=Color.White};header.Controls.Add(new Label { Text = inspection.InspectionDate.ToString("d MMM yyyy"), Font = Ui.H2, AutoSize = true, Location = new Point(2,2) }); header.Controls.Add(new PillLabel(inspection.Type,Ui.TypeColours(inspection.Type).Background,Ui.TypeColours(inspection.Type).Foreground){Location=new Point(2,28)});column.Controls.Add(header);photos.Controls.Add(column);
+            column.Controls.Add(stack);var header=new Panel{Dock=DockStyle.Top,Height=56,BackColor=Color.White};header.Controls.Add(new Label { Text = inspection.InspectionDate.ToString("d MMM yyyy"), Font = Ui.H2, AutoSize = true, Location = new Point(2,2) }); header.Controls.Add(new PillLabel(inspection.Type,Ui.TypeColours(inspection.Type).Fore,Ui.TypeColours(inspection.Type).Back){Location=new Point(2,28)});column.Controls.Add(header);photos.Controls.Add(column);
         }
         photos.ResumeLayout();
     }

@@ -2,9 +2,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using ZaltaVex.Models;
-using ZaltaVex.Properties;
 using ZaltaVex.Services;
-using static ZaltaVex.Forms.UiFactory;
 using static ZaltaVex.Properties.Localization;
 
 namespace ZaltaVex.Forms;
@@ -19,16 +17,12 @@ public sealed class EvidenceEditor : ModernDialog
     /// <summary>
     /// Edits the given item in place; its fields change only when Save passes the room check.
     /// </summary>
-    public EvidenceEditor(EvidenceItem item)
+    public EvidenceEditor(EvidenceItem item) : base(L("frmEvidence.Title", "Photo details"), "", "\uE70F", new Size(640, 470))
     {
-        Text = L("frmEvidence.Title", "Photo details");
-        ClientSize = new Size(540, 230);
-
         var name = new Label
         {
-            Text = string.IsNullOrEmpty(item.FileName) ? item.Caption : item.FileName,
-            ForeColor = CurrentPalette.TextMuted, Font = Ui.SmallFont(true), AutoEllipsis = true,
-            Bounds = new Rectangle(Ui.Grid, 12, ContentWidth, 20)
+            Text = string.IsNullOrEmpty(item.OriginalFileName) ? item.Item : item.OriginalFileName,
+            ForeColor = Ui.Muted, Font = Ui.Small, AutoEllipsis = true, Dock = DockStyle.Top, Height = 22
         };
 
         var caption = new ModernTextBox { Text = item.Item };
@@ -43,23 +37,14 @@ public sealed class EvidenceEditor : ModernDialog
         // Room is required, so it gets its own full-width row above the others.
         var room = new ModernTextBox { Text = item.Area };
 
-        var row1 = new Panel { Bounds = new Rectangle(Ui.Grid, 104, ContentWidth, 56) };
-        var roomFrame = InputFrame(Field(L("frmEvidence.Room", "Where")), room);
-        roomFrame.Bounds = new Rectangle(0, 0, ContentWidth, 54);
-        row1.Controls.Add(roomFrame);
+        var fields = new FieldGrid(2);
+        var roomFrame = fields.Add(L("frmEvidence.Room", "Where"), room, 2, true);
+        fields.Add(L("frmEvidence.Caption", "What it shows"), caption);
+        fields.Add(L("frmEvidence.Condition", "Condition"), condition);
+        fields.Add(L("frmEvidence.Notes", "Notes"), notes, 2, height: 56);
 
-        var row2 = new Panel { Bounds = new Rectangle(Ui.Grid, 168, ContentWidth, 56) };
-        row2.Controls.Add(InputFrame(Field(L("frmEvidence.Caption", "What it shows")), caption));
-        row2.Controls.Add(InputFrame(Field(L("frmEvidence.Condition", "Condition")), condition));
-
-        var row3 = new Panel { Bounds = new Rectangle(Ui.Grid, 232, ContentWidth, 72) };
-        row3.Controls.Add(InputFrame(Field(L("frmEvidence.Notes", "Notes")), notes));
-
-        var save = PrimaryButton(L("frmEvidence.Save", "Save"));
-        save.Size = new Size(112, 38);
-        // Anchored to the bottom-right corner from the client size, 58 pixels above the bottom
-        // edge.
-        save.Location = new Point(ClientSize.Width - Ui.Grid - save.Width, ClientSize.Height - 58);
+        var save = AddAction(L("frmEvidence.Save", "Save"), ButtonVariant.Primary, "\uE74E");
+        CancelButton = AddAction("Cancel", ButtonVariant.Secondary, null, DialogResult.Cancel);
         save.Click += (_, _) =>
         {
             // Whitespace-only rooms are rejected here, since Trim below would store them as empty.
@@ -86,10 +71,8 @@ public sealed class EvidenceEditor : ModernDialog
             DialogResult = DialogResult.OK;
         };
 
-        Content.Controls.Add(name);
-        Content.Controls.Add(row1);
-        Content.Controls.Add(row2);
-        Content.Controls.Add(row3);
+        Body.Controls.Add(fields);
+        Body.Controls.Add(name);
         AcceptButton = save;
     }
 }

@@ -40,8 +40,8 @@ public sealed class InspectionPage : UserControl
         Panel header = new() { Dock=DockStyle.Top, Height=78, BackColor=Ui.Pale };
         header.Controls.Add(new Label { Text=p.Address, Font=Ui.H1, ForeColor=Ui.Text, AutoSize=true, Location=new(0,0), UseMnemonic=false });
         FlowLayoutPanel meta = new() { AutoSize=true, WrapContents=false, Location=new(0,44), BackColor=Ui.Pale };
-        meta.Controls.Add(new PillLabel(i.Type, Ui.TypeColours(i.Type).bg, Ui.TypeColours(i.Type).fg) { Margin=new(0,0,6,0)});
-        meta.Controls.Add(new PillLabel(i.Status, Ui.StatusColours(i.Status).bg, Ui.StatusColours(i.Status).fg) { Margin=new(0,0,10,0)});
+        meta.Controls.Add(new PillLabel(i.Type, Ui.TypeColours(i.Type).Fore, Ui.TypeColours(i.Type).Back) { Margin=new(0,0,6,0)});
+        meta.Controls.Add(new PillLabel(i.Status, Ui.StatusColours(i.Status).Fore, Ui.StatusColours(i.Status).Back) { Margin=new(0,0,10,0)});
         meta.Controls.Add(new Label { Text=$"{p.Suburb} {p.State}  ·  {i.InspectionDate:dddd d MMMM yyyy, h:mm tt}" +
             (string.IsNullOrWhiteSpace(i.Inspector)?"":"  ·  "+i.Inspector) +
             (string.IsNullOrWhiteSpace(i.TenantName)?"":"  ·  Tenant: "+i.TenantName), AutoSize=true, ForeColor=Ui.Muted, Margin=new(0,5,0,0), UseMnemonic=false });
@@ -130,12 +130,12 @@ public sealed class InspectionPage : UserControl
         using (SolidBrush white = new(Color.White)) g.FillRectangle(white, e.Bounds);
         Rectangle b = new(e.Bounds.X+2, e.Bounds.Y+3, e.Bounds.Width-4, e.Bounds.Height-6);
         if (selected) using (SolidBrush soft = new(Ui.BlueSoft)) using (GraphicsPath p = RoundedPanel.Shape(b, 8)) g.FillPath(soft, p);
-        Color dot = Ui.StatusColours(room.Condition).bg;
+        Color dot = Ui.StatusColours(room.Condition).Fore;
         // Not Inspected rooms get a neutral dot. Other rooms use the status colour for their
         // condition text.
         using (SolidBrush d = new(room.Condition == "Not Inspected" ? Ui.LineStrong : dot)) g.FillEllipse(d, b.X+10, b.Y+b.Height/2-4, 8, 8);
         using Font font = selected ? new("Segoe UI Semibold", 10f) : new("Segoe UI", 10f);
-        TextRenderer.DrawText(g, room.Name, font, new(b.X+26,b.Y,b.Width-70,b.Height), selected?Ui.Blue:Ui.Text, TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix);
+        TextRenderer.DrawText(g, room.Name, font, new Rectangle(b.X+26,b.Y,b.Width-70,b.Height), selected?Ui.Blue:Ui.Text, TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix);
         // The badge appears only for rooms with at least one photo.
         if (photoCounts.TryGetValue(room.Name, out int count) && count > 0) Ui.DrawPill(g, count.ToString(), new("Segoe UI Semibold",8f), new(b.Right-44,b.Y+8,38,b.Height-16), Ui.Muted, Color.FromArgb(241,245,249), false);
     }

@@ -39,7 +39,7 @@ var header=new Panel{Dock=DockStyle.Top,Height=84,BackColor=Ui.Pale};header.Cont
  var previewFrame=new RoundedPanel{Dock=DockStyle.Fill,Padding=new(12),Margin=new(0,0,16,0)};
  preview.BackColor=Color.FromArgb(241,245,249);
  var previewNav=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=50,BackColor=Color.White,Padding=new(0,8,0,0)};
- var prev=Ui.Button("Previous page",ButtonVariant.Secondary,"\uE72B"),next=Ui.Button("Next page",ButtonVariant.Secondary,"\uE72A");
+ ModernButton prev=Ui.Button("Previous page",ButtonVariant.Secondary,"\uE72B"),next=Ui.Button("Next page",ButtonVariant.Secondary,"\uE72A");
  // StartPage is not clamped to the page count here; Previous only stops at zero.
  prev.Click+=(_,_)=>preview.StartPage=Math.Max(0,preview.StartPage-1);next.Click+=(_,_)=>preview.StartPage++;
  previewNav.Controls.AddRange(new Control[]{prev,next});

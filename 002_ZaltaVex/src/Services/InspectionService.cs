@@ -138,5 +138,5 @@ public sealed class InspectionService
     /// Invalid file name characters become underscores, and surrounding spaces and dots are
     /// stripped. A name left empty, such as "..", falls back to "Room".
     /// </summary>
-    static string Sanitize(string name) { var cleaned=string.Concat(name.Select(ch=>Path.GetInvalidFileNameChars().Contains(ch)?'_':ch)).Trim().Trim('.'); return string.IsNullOrWhiteSpace(cleaned)?"Room":cleaned; }
+    internal static string Sanitize(string name) { var cleaned=string.Concat(name.Select(ch=>Path.GetInvalidFileNameChars().Contains(ch)?'_':ch)).Trim().Trim('.'); return string.IsNullOrWhiteSpace(cleaned)?"Room":cleaned; }
 }

@@ -33,7 +33,7 @@ public sealed class ReportService
     public string CreateHtml(Property p, Inspection i, List<EvidenceItem> evidence)
         => Write(p, new[] { i }, "", evidence);
 
-    public string CreateHistory(Property p, IEnumerable<Inspection> inspections, string notes)
+    public string CreateHistory(Property p, IEnumerable<Inspection> inspections, string notes = "")
         => Write(p, inspections.OrderBy(i => i.InspectionDate).ToList(), notes, null);
 
     private string Write(Property p, IReadOnlyList<Inspection> inspections, string notes, List<EvidenceItem>? supplied)
@@ -146,7 +146,7 @@ public sealed class ReportService
             // MeasureString reports how many characters fit in the remaining box. If none fit but
             // text remains, one character is forced so every page consumes text and printing
             // cannot loop forever.
-            g.MeasureString(remaining,body,new SizeF(bounds.Width,availableHeight),format,out var fitted,out _);if(fitted==0&&remaining.Length>0)fitted=1;
+            g.MeasureString(remaining,body,new SizeF(bounds.Width,availableHeight),format,out var fitted,out int _);if(fitted==0&&remaining.Length>0)fitted=1;
             g.DrawString(remaining[..fitted],body,Brushes.Black,new RectangleF(bounds.X,top,bounds.Width,availableHeight),format);
             remaining=remaining[fitted..];
             g.DrawString($"Generated using ZaltaVex · {DateTime.Now:dd MMM yyyy} · Page {pageNumber}\nRecords observations; does not determine legal responsibility.",small,gray,new RectangleF(bounds.X,bounds.Bottom-30,bounds.Width,40));

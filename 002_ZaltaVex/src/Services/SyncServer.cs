@@ -41,7 +41,7 @@ public sealed class SyncServer : IAsyncDisposable
     readonly Func<bool> canWrite;
     readonly TimeSpan pairingWindow;
     readonly object gate = new();
-    readonly Timer idleTimer;
+    readonly System.Threading.Timer idleTimer;
     readonly DateTime startedUtc = DateTime.UtcNow;
     DateTime lastActivityUtc = DateTime.UtcNow;
     string device;
@@ -57,7 +57,7 @@ public sealed class SyncServer : IAsyncDisposable
         this.tokenBytes = tokenBytes;
         this.canWrite = canWrite;
         this.pairingWindow = pairingWindow;
-        idleTimer = new Timer(_ => CheckIdle(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
+        idleTimer = new System.Threading.Timer(_ => CheckIdle(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
     }
 
     /// <summary>IPv4 addresses of the network adapters a phone could plausibly be reached on.</summary>
@@ -385,11 +385,11 @@ public sealed class SyncServer : IAsyncDisposable
             // Anything other than mode=copy, including no mode at all, replaces the existing
             // inspection.
             var mode = ctx.Request.Query["mode"] == "copy"
-                ? SyncApplyMode.SaveCopy : SyncApplyMode.Replace;
+                ? SyncApplyMode.Copy : SyncApplyMode.Replace;
             return Apply(() =>
             {
                 var r = repository.ApplyInspection(inspection, mode);
-                Say($"Received {inspection.Type} inspection of {inspection.DateUtc.ToLocalTime():d MMM yyyy} ({inspection.Photos.Count} photos){(mode == SyncApplyMode.SaveCopy ? " as a copy" : "")}.");
+                Say($"Received {inspection.Type} inspection of {inspection.DateUtc.ToLocalTime():d MMM yyyy} ({inspection.Photos.Count} photos){(mode == SyncApplyMode.Copy ? " as a copy" : "")}.");
                 return r;
             });
         });
@@ -445,7 +445,7 @@ public sealed class SyncServer : IAsyncDisposable
         if (disposed) return;
         // Set before any await, so a repeated call that arrives during shutdown returns at once.
         disposed = true;
-        await idleTimer.DisposeAsync();
+        idleTimer.Dispose();
         try
         {
             // Open connections get three seconds to finish; shutdown errors are swallowed so the

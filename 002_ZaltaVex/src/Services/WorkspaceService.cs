@@ -51,5 +51,5 @@ public sealed class WorkspaceService
  /// <summary>
  /// EntityId is stored as text, not as an integer.
  /// </summary>
- public static void Audit(string action,long id){using var c=Database.Open();using var q=c.CreateCommand();q.CommandText="INSERT INTO AuditEvents(Action,EntityId,CreatedUtc) VALUES($a,$i,$d)";q.Parameters.AddWithValue("$a",action);q.Parameters.AddWithValue("$i",id.ToString());q.Parameters.AddWithValue("$d",DateTime.UtcNow.ToString("O"));q.ExecuteNonQuery();}
+ public static void Audit(string action,long id=0){using var c=Database.Open();using var q=c.CreateCommand();q.CommandText="INSERT INTO AuditEvents(Action,EntityId,CreatedUtc) VALUES($a,$i,$d)";q.Parameters.AddWithValue("$a",action);q.Parameters.AddWithValue("$i",id.ToString());q.Parameters.AddWithValue("$d",DateTime.UtcNow.ToString("O"));q.ExecuteNonQuery();}
 }
