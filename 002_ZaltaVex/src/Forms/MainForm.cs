@@ -420,7 +420,7 @@ public sealed class MainForm : Form
         workspaceBody.Controls.Add(stack);
         grid.Controls.Add(workspaceCard, 2, 2);
 
-        page.Controls.Add(grid);
+        body.Controls.Add(grid);
         Mount(page);
     }
 
