@@ -15,14 +15,19 @@ public sealed class ModernTextBox : TextBox
     [DllImport("user32.dll")] private static extern nint SendMessage(nint hWnd, int msg, nint wp, nint lp);
 
     private const int EM_SETCUEBANNER = 0x1501;
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "SendMessage")] private static extern nint SendCueBanner(nint hWnd, int msg, nint wp, string lp);
     private string placeholderText = "";
 
     /// <summary>Grey hint shown while the field is empty (the edit control's cue banner).</summary>
     public string PlaceholderText
     {
         get => placeholderText;
-        set { placeholderText = value; if (IsHandleCreated) SendCueBanner(Handle, EM_SETCUEBANNER, 1, value); }
+        set { placeholderText = value; if (IsHandleCreated) SetCueBanner(); }
+    }
+
+    private void SetCueBanner()
+    {
+        var text = Marshal.StringToHGlobalUni(placeholderText);
+        try { SendMessage(Handle, EM_SETCUEBANNER, 1, text); } finally { Marshal.FreeHGlobal(text); }
     }
 
     // When true the field paints no border of its own — it sits inside an InputFrame, whose
@@ -55,7 +60,7 @@ public sealed class ModernTextBox : TextBox
         // This is sent again every time the handle is recreated, because a new native edit control
         // loses the margins.
         SendMessage(Handle, EM_SETMARGINS, EC_LEFTMARGIN | EC_RIGHTMARGIN, sixPixels);
-        if (placeholderText.Length > 0) SendCueBanner(Handle, EM_SETCUEBANNER, 1, placeholderText);
+        if (placeholderText.Length > 0) SetCueBanner();
     }
 
     protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); RedrawBorder(); }

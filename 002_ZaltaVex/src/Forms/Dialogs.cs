@@ -30,7 +30,7 @@ public sealed class InputDialog : ModernDialog
 /// <summary>Changes the sign-in PIN after checking the current one.</summary>
 public sealed class ChangePinForm : ModernDialog
 {
-    public ChangePinForm() : base("Change PIN", "Your PIN is salted and hashed on this computer.", "\uE72E", new Size(600, 400))
+    public ChangePinForm() : base("Change PIN", "Your PIN is salted and hashed on this computer.", "\uE72E", new Size(600, 450))
     {
         ModernTextBox current = new() { UseSystemPasswordChar = true }, pin = new() { UseSystemPasswordChar = true }, confirm = new() { UseSystemPasswordChar = true };
         var grid = new FieldGrid(1);

@@ -432,7 +432,8 @@ public sealed class MainForm : Form
         header.Controls.Add(new Label { Text = title, Font = Ui.H2, ForeColor = Ui.Text, AutoSize = true, Location = new Point(0, 2), UseMnemonic = false });
         if (subtitle.Length > 0) header.Controls.Add(new Label { Text = subtitle, Font = Ui.Small, ForeColor = Ui.Muted, AutoSize = true, Location = new Point(1, 30), UseMnemonic = false });
         if (action is not null) { action.Dock = DockStyle.Right; action.Height = 34; header.Controls.Add(action); }
-        body = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, AutoScroll = true };
+        // Mono's scroll recalculation throws on these small docked lists, so the card clips there.
+        body = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, AutoScroll = Type.GetType("Mono.Runtime") is null };
         // The body goes in before the header so the top-docked header takes its space first.
         card.Controls.Add(body);
         card.Controls.Add(header);
