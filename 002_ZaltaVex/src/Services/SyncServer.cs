@@ -105,7 +105,8 @@ public sealed class SyncServer : IAsyncDisposable
 
     static X509Certificate2 CreateCertificate(IEnumerable<IPAddress> addresses)
     {
-        using var key = RSA.Create(2048);
+        // RSA.Create gives a 1024-bit key under Mono; the CSP key is 2048 bits on both.
+        using var key = new RSACryptoServiceProvider(2048);
         var request = new CertificateRequest("CN=ZaltaVex Sync", key,
             HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
@@ -125,8 +126,9 @@ public sealed class SyncServer : IAsyncDisposable
             DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(2));
         // Re-importing from PFX gives a certificate whose private key is usable for the TLS
         // server.
-        return new X509Certificate2(generated.Export(X509ContentType.Pfx),
-            (string)null, X509KeyStorageFlags.Exportable);
+        // An empty password rather than none, which Mono cannot import again.
+        return new X509Certificate2(generated.Export(X509ContentType.Pfx, ""),
+            "", X509KeyStorageFlags.Exportable);
     }
 
     static void DeletePrivateKey(X509Certificate2 certificate)
