@@ -56,6 +56,7 @@ public class WindowTests
             Application.DoEvents();
             Assert.True(button.Selected);
             Assert.Contains(All(form).OfType<Label>(), l => l.Visible && l.Text.StartsWith(heading));
+            form.Close();
         });
     }
 
