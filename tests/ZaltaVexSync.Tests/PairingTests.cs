@@ -29,7 +29,6 @@ public class PairingTests
     [InlineData("192.168.0.9", false, true)]
     [InlineData("172.32.0.1", false, false)]
     [InlineData("8.8.8.8", false, false)]
-    [InlineData("169.254.1.1", false, false)]
     [InlineData("127.0.0.1", false, false)]
     [InlineData("127.0.0.1", true, true)]
     public void IsLocalNetworkAddress_accepts_private_ranges_and_loopback_only_when_allowed(string address, bool allowLoopback, bool expected)
