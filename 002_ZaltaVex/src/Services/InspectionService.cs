@@ -10,7 +10,7 @@ public sealed class InspectionService
     /// <summary>
     /// Maps a NULL text column to an empty string.
     /// </summary>
-    static string Txt(SqliteDataReader r, int i) => r.IsDBNull(i) ? "" : r.GetString(i);
+    internal static string Txt(SqliteDataReader r, int i) => r.IsDBNull(i) ? "" : r.GetString(i);
 
     public List<Inspection> GetForProperty(long propertyId)
     {

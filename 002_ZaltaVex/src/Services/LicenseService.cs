@@ -47,11 +47,10 @@ public static class LicenseService
         _ => LicenceState.Trial,
     };
 
-    public static string StatusText => State switch
+    public static string StatusText => IsPro ? "ZaltaVex Professional — activated" : TrialDaysRemaining switch
     {
-        LicenceState.Activated => "ZaltaVex Professional — activated",
-        LicenceState.TrialExpired => "Free trial ended",
-        _ => $"Free trial — {TrialDaysRemaining} day{(TrialDaysRemaining == 1 ? "" : "s")} left",
+        0 => "Free trial ended",
+        var days => $"Free trial — {days} day{(days == 1 ? "" : "s")} left",
     };
 
     public static string LicensedEmail => Database.GetSetting("LicenseEmail", "");

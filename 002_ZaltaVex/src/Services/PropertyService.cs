@@ -1,13 +1,12 @@
 using Microsoft.Data.Sqlite;
 using ZaltaVex.Data;
 using ZaltaVex.Models;
+using static ZaltaVex.Services.InspectionService;
 
 namespace ZaltaVex.Services;
 
 public sealed class PropertyService
 {
-    static string Txt(SqliteDataReader r, int i) => r.IsDBNull(i) ? "" : r.GetString(i);
-
     /// <summary>
     /// Searches address, suburb and nickname, ignoring case; an empty search returns every property.
     /// </summary>

@@ -6,6 +6,7 @@ using Microsoft.Data.Sqlite;
 using ZaltaVex.Data;
 using ZaltaVex.Models;
 using ZaltaVex.Sync;
+using static ZaltaVex.Services.InspectionService;
 
 namespace ZaltaVex.Services;
 
@@ -20,7 +21,7 @@ public sealed class SyncRepository
 {
     static readonly string StagingRoot = Path.Combine(Database.Root, "SyncStaging");
 
-    static string Txt(SqliteDataReader r, int i) => r.IsDBNull(i) ? "" : r.GetString(i);
+    static PropertyDetails Details(string json) => JsonSerializer.Deserialize<PropertyDetails>(json.Length > 0 ? json : "{}") ?? new();
     static DateTime Utc(string value) => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d.ToUniversalTime() : DateTime.MinValue;
     static DateTime? UtcOrNull(string value) => value.Length == 0 ? null : Utc(value);
     static string Stamp(DateTime d) => d.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
@@ -68,7 +69,7 @@ public sealed class SyncRepository
         q.Parameters.AddWithValue("$g", guid.ToString());
         using var r = q.ExecuteReader();
         if (!r.Read()) return null;
-        var details = JsonSerializer.Deserialize<PropertyDetails>(Txt(r, 8) is { Length: > 0 } json ? json : "{}") ?? new();
+        var details = Details(Txt(r, 8));
         return new SyncProperty { Guid = guid, Address = r.GetString(0), Suburb = Txt(r, 1), State = Txt(r, 2), Postcode = Txt(r, 3), Nickname = Txt(r, 4), OwnerName = Txt(r, 5), AgentName = Txt(r, 6), TenantName = Txt(r, 7), Notes = details.Notes, UpdatedUtc = Utc(Txt(r, 9)) };
     }
 
@@ -188,7 +189,7 @@ public sealed class SyncRepository
         using var q = c.CreateCommand(); q.Transaction = tx;
         q.CommandText = "SELECT Id,Details FROM Properties WHERE Guid=$g"; q.Parameters.AddWithValue("$g", p.Guid.ToString());
         long? id = null; var details = new PropertyDetails();
-        using (var r = q.ExecuteReader()) if (r.Read()) { id = r.GetInt64(0); details = JsonSerializer.Deserialize<PropertyDetails>(Txt(r, 1) is { Length: > 0 } json ? json : "{}") ?? new(); }
+        using (var r = q.ExecuteReader()) if (r.Read()) { id = r.GetInt64(0); details = Details(Txt(r, 1)); }
         details.Notes = p.Notes;
         q.CommandText = id is null
             ? "INSERT INTO Properties(Guid,Address,Suburb,State,Postcode,Nickname,OwnerName,AgentName,TenantName,Details,CreatedUtc,UpdatedUtc) VALUES($g,$a,$s,$st,$pc,$n,$o,$ag,$t,$d,$u,$u)"
@@ -285,9 +286,9 @@ public sealed class SyncRepository
                     Describe(u, photo); u.Parameters.AddWithValue("$id", row.Id); u.ExecuteNonQuery();
                     continue;
                 }
-                var dir = Path.Combine(folder, InspectionService.Sanitize(photo.RoomName)); Directory.CreateDirectory(dir);
+                var dir = Path.Combine(folder, Sanitize(photo.RoomName)); Directory.CreateDirectory(dir);
                 var original = Path.GetFileName(photo.OriginalFileName) is { Length: > 0 } n ? n : sha[..12] + ".jpg";
-                var dest = Path.Combine(dir, $"{Guid.NewGuid():N}_{string.Concat(original.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch))}");
+                var dest = Path.Combine(dir, $"{Guid.NewGuid():N}_{Sanitize(original)}");
                 File.Copy(sources[sha], dest); created.Add(dest);
                 if (row.Id != 0) { using var d = Command("DELETE FROM Evidence WHERE Id=$id"); d.Parameters.AddWithValue("$id", row.Id); d.ExecuteNonQuery(); removed.Add(row.Path); current.Remove(photoGuid); }
                 using var q = Command("INSERT INTO Evidence(InspectionId,Guid,Area,Item,Condition,Notes,Tags,IsIssue,CapturedAt,UpdatedUtc,FilePath,Sha256,OriginalFileName,FileSize,Source,CreatedUtc) VALUES($i,$g,$a,$it,$c,$n,$t,$is,$cap,$u,$f,$h,$o,$s,$src,$cr)");
