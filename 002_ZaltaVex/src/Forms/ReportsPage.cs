@@ -30,7 +30,9 @@ var header=new Panel{Dock=DockStyle.Top,Height=84,BackColor=Ui.Pale};header.Cont
  void Add(string text,EventHandler action,ButtonVariant variant,string glyph){var b=Ui.Button(text,variant,glyph);b.Height=40;b.Margin=new(0,0,10,0);b.Click+=action;bar.Controls.Add(b);}
  Add("Preview",(_,_)=>BuildPreview(),ButtonVariant.Secondary,"\uE890");
  Add("Save as PDF",async(_,_)=>await ExportPdf(),ButtonVariant.Primary,"\uEA90");
- Add("Print",(_,_)=>{if(!BuildPreview()||document is null)return;using var d=new PrintDialog{Document=document,UseEXDialog=true};if(d.ShowDialog(FindForm())==DialogResult.OK)document.Print();},ButtonVariant.Secondary,"\uE749");
+ // Mono's preview swaps in its own print controller when it renders and keeps it, so Print puts the
+ // document's own controller back first.
+ Add("Print",(_,_)=>{if(!BuildPreview()||document is null)return;var printer=document.PrintController;using var d=new PrintDialog{Document=document,UseEXDialog=true};if(d.ShowDialog(FindForm())==DialogResult.OK){document.PrintController=printer;document.Print();}},ButtonVariant.Secondary,"\uE749");
  // The selection is copied before the await, and the form is disabled so it cannot change while
  // the file is built on a worker thread.
  Add("Save HTML",async(_,_)=>{if(property.SelectedItem is not Property selected||dates.CheckedItems.Count==0){notify("Select an inspection first.");return;}var chosen=dates.CheckedItems.Cast<Inspection>().ToList();Form? owner=FindForm();if(owner is not null)owner.Enabled=false;try{var path=await Task.Run(()=>new ReportService().CreateHistory(selected,chosen));notify($"Report saved: {Path.GetFileName(path)}");}finally{if(owner is not null)owner.Enabled=true;}},ButtonVariant.Secondary,"\uE8A5");
@@ -56,7 +58,7 @@ var header=new Panel{Dock=DockStyle.Top,Height=84,BackColor=Ui.Pale};header.Cont
  /// Reloading drops the current preview, so an old document never sits beside a new date list. The
  /// preview is detached before the document is disposed.
  /// </summary>
- void LoadDates(Inspection? initial){dates.Items.Clear();if(property.SelectedItem is Property p){foreach(var x in new InspectionService().GetForProperty(p.Id).OrderBy(x=>x.InspectionDate)){var index=dates.Items.Add(x);if(initial?.Id==x.Id)dates.SetItemChecked(index,true);}}preview.Document=null;document?.Dispose();document=null;}
+ void LoadDates(Inspection? initial){dates.Items.Clear();if(property.SelectedItem is Property p){foreach(var x in new InspectionService().GetForProperty(p.Id).OrderBy(x=>x.InspectionDate)){var index=dates.Items.Add(x);if(initial?.Id==x.Id)dates.SetItemChecked(index,true);}}preview.Document=null;preview.InvalidatePreview();document?.Dispose();document=null;}
  /// <summary>
  /// Returns false and creates nothing when no property is selected or no date is checked. Print
  /// relies on this to skip its dialog.
@@ -65,7 +67,7 @@ var header=new Panel{Dock=DockStyle.Top,Height=84,BackColor=Ui.Pale};header.Cont
 // The PDF printer is chosen only if it is installed; otherwise the system default printer stays in
 // place.
 if(PrinterSettings.InstalledPrinters.Cast<string>().Contains("Microsoft Print to PDF")){document.PrinterSettings.PrinterName="Microsoft Print to PDF";}
-preview.Document=document;if(previewHint is not null)previewHint.Visible=false;preview.StartPage=0;return true;}
+preview.Document=document;preview.InvalidatePreview();if(previewHint is not null)previewHint.Visible=false;preview.StartPage=0;return true;}
  /// <summary>
  /// The checkbox values and dates are read on the UI thread before Task.Run, because the worker
  /// must not touch controls. lastPdf changes only after a successful export.
