@@ -94,7 +94,7 @@ public static class BackupService
    }
   }finally{SqliteConnection.ClearAllPools();Directory.Delete(temp,true);}
  }
- static string Hash(string path){using var stream=File.OpenRead(path);return Convert.ToHexString(SHA256.HashData(stream));}
+ internal static string Hash(string path){using var stream=File.OpenRead(path);return Convert.ToHexString(SHA256.HashData(stream));}
  /// <summary>
  /// Linked files or folders are refused, so the copy only ever holds data that is physically inside
  /// the evidence tree.

@@ -25,7 +25,7 @@ public sealed class SyncRepository
     static DateTime Utc(string value) => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d.ToUniversalTime() : DateTime.MinValue;
     static DateTime? UtcOrNull(string value) => value.Length == 0 ? null : Utc(value);
     static string Stamp(DateTime d) => d.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
-    static string FileSha(string path) { using var s = File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(s)).ToLowerInvariant(); }
+    static string FileSha(string path) => BackupService.Hash(path).ToLowerInvariant();
 
     /// <summary>A file fingerprint on the wire: 64 lower-case hex characters.</summary>
     public static bool IsSha(string? value) => value != null && Regex.IsMatch(value, "^[0-9a-f]{64}$");
@@ -230,10 +230,9 @@ public sealed class SyncRepository
         var guid = copy ? Guid.NewGuid() : i.Guid;
         Guid Id(Guid original) => copy ? Guid.NewGuid() : original;
 
-        var created = new List<string>(); var removed = new List<string>();
+        var created = new List<string>(); var removed = new List<string>(); long id;
         try
         {
-            long id;
             using (var q = Command(existing is null || copy
                 ? "INSERT INTO Inspections(Guid,PropertyId,Type,InspectionDate,Status,Inspector,TenantName,GeneralNotes,SealCode,SealRegisteredUtc,CompletedUtc,CreatedUtc,UpdatedUtc) VALUES($g,$p,$t,$d,$s,$in,$tn,$n,$sc,$sr,$c,$u,$u);SELECT last_insert_rowid();"
                 : "UPDATE Inspections SET PropertyId=$p,Type=$t,InspectionDate=$d,Status=$s,Inspector=$in,TenantName=$tn,GeneralNotes=$n,SealCode=$sc,SealRegisteredUtc=$sr,CompletedUtc=$c,UpdatedUtc=$u WHERE Guid=$g;SELECT Id FROM Inspections WHERE Guid=$g;"))
@@ -316,11 +315,6 @@ public sealed class SyncRepository
                 q.Parameters.AddWithValue("$is", Signature(i.InspectorSignatureSha256)); q.Parameters.AddWithValue("$ts", Signature(i.TenantSignatureSha256)); q.Parameters.AddWithValue("$id", id);
                 q.ExecuteNonQuery();
             }
-            using (var q = Command("INSERT INTO AuditEvents(Action,EntityId,CreatedUtc) VALUES($a,$i,$u)"))
-            {
-                q.Parameters.AddWithValue("$a", copy ? "Inspection copy received from phone" : existing is null ? "Inspection received from phone" : "Inspection updated from phone");
-                q.Parameters.AddWithValue("$i", id.ToString()); q.Parameters.AddWithValue("$u", DateTime.UtcNow.ToString("O")); q.ExecuteNonQuery();
-            }
             tx.Commit();
         }
         catch
@@ -330,6 +324,7 @@ public sealed class SyncRepository
         }
         // Replaced managed copies go only once the change is committed.
         foreach (var path in removed.Where(p => p.Length > 0 && p.StartsWith(Database.EvidenceRoot, StringComparison.OrdinalIgnoreCase))) if (File.Exists(path)) File.Delete(path);
+        WorkspaceService.Audit(copy ? "Inspection copy received from phone" : existing is null ? "Inspection received from phone" : "Inspection updated from phone", id);
         return new ApplyResult { Applied = true, Guid = i.Guid, CopyGuid = copy ? guid : null, Message = copy ? "Saved as a copy." : existing is null ? "Inspection added." : "Inspection updated." };
     }
 
