@@ -1,7 +1,9 @@
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using ZaltaVex.Data;
 using ZaltaVex.Forms;
 using ZaltaVex.Models;
+using ZaltaVex.Services;
 
 namespace ZaltaVex.Tests;
 
@@ -10,23 +12,35 @@ public class WindowTests
 {
     static readonly List<Exception> UiErrors = [];
 
+    /// <summary>
+    /// One WinForms UI thread for every test, as in the program: Mono hands await continuations to
+    /// the first UI thread of the process.
+    /// </summary>
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = [];
+
     static WindowTests()
     {
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException += (_, e) => { lock (UiErrors) UiErrors.Add(e.Exception); };
+        var thread = new Thread(() => { foreach (var work in UiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
     }
 
-    /// <summary>Runs on a thread of its own, as a WinForms UI thread, and fails on any error it raised.</summary>
+    /// <summary>Runs on the UI thread and fails on any error it raised.</summary>
     static void OnUiThread(Action body)
     {
         ExceptionDispatchInfo? failure = null;
-        var thread = new Thread(() => { try { body(); Application.DoEvents(); } catch (Exception e) { failure = ExceptionDispatchInfo.Capture(e is TargetInvocationException { InnerException: { } inner } ? inner : e); } });
-        thread.SetApartmentState(ApartmentState.STA);
+        using var done = new ManualResetEventSlim();
         lock (UiErrors) UiErrors.Clear();
-        thread.Start(); thread.Join();
+        UiWork.Add(() => { try { body(); Application.DoEvents(); } catch (Exception e) { failure = ExceptionDispatchInfo.Capture(e is TargetInvocationException { InnerException: { } inner } ? inner : e); } finally { done.Set(); } });
+        done.Wait();
         failure?.Throw();
         lock (UiErrors) Assert.Empty(UiErrors);
     }
+
+    /// <summary>Pumps the UI thread until the condition holds or 20 seconds pass.</summary>
+    static void PumpUntil(Func<bool> done) { for (var wait = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < wait; Thread.Sleep(10)) Application.DoEvents(); }
 
     static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
     static void Click(Control root, string text) => All(root).OfType<Button>().First(b => b.Text == text && b.Visible).PerformClick();
@@ -126,5 +140,57 @@ public class WindowTests
                 Assert.Contains(All(form).OfType<Button>(), b => b.Text == "Exit ZaltaVex" && b.DialogResult == DialogResult.Abort);
             }
         });
+    }
+
+    [Fact]
+    public void The_photo_viewer_pages_with_the_arrow_keys_while_a_toolbar_button_has_focus()
+    {
+        var service = new InspectionService();
+        var id = service.Add(new PropertyService().Add(new Property { Address = "4 Viewer Way", Suburb = "Paddington", Postcode = "4064" }), "Routine", DateTime.Now, "Sam", "");
+        service.AddEvidence(id, "Hall", "Door", "Good", TestData.Photo(Color.Red), "");
+        service.AddEvidence(id, "Hall", "Wall", "Good", TestData.Photo(Color.Blue), "");
+        OnUiThread(() =>
+        {
+            using var viewer = new PhotoViewer(service.GetEvidence(id), 0);
+            viewer.Show(); Application.DoEvents();
+            var next = All(viewer).OfType<Button>().First(b => b.Text == "Next");
+            next.Focus();
+            // A key is pre-processed before KeyDown, as the message loop does on Windows.
+            var key = Message.Create(next.Handle, 0x100, (IntPtr)Keys.Right, IntPtr.Zero);
+            next.PreProcessMessage(ref key);
+            Assert.StartsWith("Photo 2 of 2", Field<Label>(viewer, "info").Text);
+        });
+    }
+
+    [Fact]
+    public void A_report_that_cannot_be_saved_is_reported_on_the_reports_page()
+    {
+        var property = new Property { Address = "6 Folder Street", Suburb = "Milton", Postcode = "4064" };
+        property.Id = new PropertyService().Add(property);
+        new InspectionService().Add(property.Id, "Entry", DateTime.Now, "Sam", "");
+        var messages = new List<string>();
+        OnUiThread(() =>
+        {
+            using var form = new Form();
+            var page = new ReportsPage(property, new InspectionService().GetForProperty(property.Id).Single(), messages.Add) { Dock = DockStyle.Fill };
+            form.Controls.Add(page); form.Show();
+            // Mono's own Save dialog is accepted as soon as it opens.
+            using var accept = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+            accept.Tick += (_, _) => { if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not null && f != form && f.Visible && All(f).OfType<Button>().Any(b => b.Text == "Save")) is { } dialog) Click(dialog, "Save"); };
+            // A file where the Reports folder belongs makes every report fail to save.
+            Directory.Move(Database.ReportsRoot, Database.ReportsRoot + ".away"); File.WriteAllText(Database.ReportsRoot, "");
+            try
+            {
+                foreach (var button in new[] { "Save HTML", "Save as PDF" })
+                {
+                    var count = messages.Count;
+                    Click(page, button);
+                    PumpUntil(() => messages.Skip(count).Any(m => m.Contains("could not")));
+                }
+            }
+            finally { File.Delete(Database.ReportsRoot); Directory.Move(Database.ReportsRoot + ".away", Database.ReportsRoot); }
+        });
+        Assert.Contains(messages, m => m.StartsWith("The report could not be saved."));
+        Assert.Contains(messages, m => m.StartsWith("The PDF could not be saved."));
     }
 }

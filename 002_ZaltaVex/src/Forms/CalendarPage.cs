@@ -199,7 +199,8 @@ public sealed class CalendarPage : UserControl
             }
             // Today's number is always white, on top of the blue disc. Other days are shown muted
             // when they fall outside the displayed month.
-            TextRenderer.DrawText(e.Graphics, day.ToString(), new Font(today ? "Segoe UI Semibold" : "Segoe UI", 9.5f),
+            using var font = new Font(today ? "Segoe UI Semibold" : "Segoe UI", 9.5f);
+            TextRenderer.DrawText(e.Graphics, day.ToString(), font,
                 ClientRectangle, today ? Color.White : (current ? Ui.Text : Ui.Subtle), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
     }
@@ -220,6 +221,7 @@ public sealed class CalendarPage : UserControl
             AccessibleName = $"{row.Type} inspection at {row.Address}";
             var tip = new ToolTip();
             tip.SetToolTip(this, $"{row.Type} inspection · {row.Address}, {row.Suburb} · {row.Date:h:mm tt} · {row.Status}");
+            Disposed += (_, _) => tip.Dispose();
             MouseEnter += (_, _) => { hover = true; Invalidate(); };
             MouseLeave += (_, _) => { hover = false; Invalidate(); };
         }
@@ -241,7 +243,8 @@ public sealed class CalendarPage : UserControl
                 g.FillRectangle(bar, 0, 4, 3, Height - 8);
             // NoPrefix stops an '&' in an address from being shown as a mnemonic underline.
             // EndEllipsis trims long addresses to fit the chip's width.
-            TextRenderer.DrawText(g, $"{row.Date:h:mmt}  {row.Address}", new Font("Segoe UI Semibold", 8.5f),
+            using var font = new Font("Segoe UI Semibold", 8.5f);
+            TextRenderer.DrawText(g, $"{row.Date:h:mmt}  {row.Address}", font,
                 new Rectangle(8, 0, Width - 10, Height), fg, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
     }

@@ -226,11 +226,16 @@ public sealed class InputFrame : Panel
         Controls.Add(input);
 
         if (glyph is not null)
+        {
+            // The icon font is owned by this frame, since a label does not dispose its font.
+            var icon = Ui.Icons(10.5f);
+            Disposed += (_, _) => icon.Dispose();
             Controls.Add(new Label
             {
-                Text = glyph, Font = Ui.Icons(10.5f), ForeColor = Ui.Subtle, BackColor = Color.White,
+                Text = glyph, Font = icon, ForeColor = Ui.Subtle, BackColor = Color.White,
                 Location = new Point(10, 3), Size = new Size(20, height - 6), TextAlign = ContentAlignment.MiddleCenter
             });
+        }
         Layout += (_, _) => PositionInput();
         input.GotFocus += (_, _) => Invalidate();
         input.LostFocus += (_, _) => Invalidate();

@@ -137,7 +137,7 @@ public sealed class InspectionPage : UserControl
         using Font font = selected ? new("Segoe UI Semibold", 10f) : new("Segoe UI", 10f);
         TextRenderer.DrawText(g, room.Name, font, new Rectangle(b.X+26,b.Y,b.Width-70,b.Height), selected?Ui.Blue:Ui.Text, TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix);
         // The badge appears only for rooms with at least one photo.
-        if (photoCounts.TryGetValue(room.Name, out int count) && count > 0) Ui.DrawPill(g, count.ToString(), new("Segoe UI Semibold",8f), new(b.Right-44,b.Y+8,38,b.Height-16), Ui.Muted, Color.FromArgb(241,245,249), false);
+        if (photoCounts.TryGetValue(room.Name, out int count) && count > 0) using (Font badge = new("Segoe UI Semibold",8f)) Ui.DrawPill(g, count.ToString(), badge, new(b.Right-44,b.Y+8,38,b.Height-16), Ui.Muted, Color.FromArgb(241,245,249), false);
     }
 
     private void ShowStage(string step)
@@ -284,7 +284,7 @@ public sealed class InspectionPage : UserControl
             await Task.Run(() => { foreach (string path in files) { try { using Image probe = Ui.LoadPhoto(path); if (probe == null) { failures++; continue; } service.AddEvidence(inspection.Id, room, Path.GetFileNameWithoutExtension(path), "Good", path, ""); imported++; } catch (Exception ex) { AppLog.Error("Evidence import", ex); failures++; } } });
             // The first photo import moves a Draft inspection to In Progress. Any other status is
             // left unchanged.
-            if (inspection.Status == "Draft") { service.SetStatus(inspection.Id, "In Progress"); inspection.Status = "In Progress"; }
+            if (imported > 0 && inspection.Status == "Draft") { service.SetStatus(inspection.Id, "In Progress"); inspection.Status = "In Progress"; }
             // Rebuilt from storage rather than adjusted by `imported`, so the badge shows what was
             // actually saved.
             photoCounts = service.GetEvidence(inspection.Id).GroupBy(e => e.Area).ToDictionary(g => g.Key, g => g.Count());

@@ -605,10 +605,13 @@ public sealed class MainForm : Form
         facts.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
         facts.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
 
+        // One caption font serves every cell and goes with the facts panel.
+        var caption = new Font("Segoe UI Semibold", 8F);
+        facts.Disposed += (_, _) => caption.Dispose();
         void Cell(string label, string value, int col, int row)
         {
             var c = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill, WrapContents = false, BackColor = Color.White };
-            c.Controls.Add(new Label { Text = label.ToUpperInvariant(), Font = new Font("Segoe UI Semibold", 8F), ForeColor = Ui.Subtle, AutoSize = true, UseMnemonic = false });
+            c.Controls.Add(new Label { Text = label.ToUpperInvariant(), Font = caption, ForeColor = Ui.Subtle, AutoSize = true, UseMnemonic = false });
             c.Controls.Add(new Label { Text = string.IsNullOrWhiteSpace(value) ? "—" : value, Font = Ui.H3, ForeColor = Ui.Text, AutoSize = false, Size = new Size(230, 24), AutoEllipsis = true, UseMnemonic = false, Margin = new Padding(0, 2, 0, 6) });
             facts.Controls.Add(c, col, row);
         }
@@ -1190,6 +1193,8 @@ public sealed class MainForm : Form
             var server = await SyncServer.StartAsync(Environment.MachineName, () => CanReceiveFromPhone);
             server.Activity += SyncActivity;
             server.Ended += SyncEnded;
+            // A second click before the first start finished leaves one server: the earlier one stops.
+            StopSync();
             syncServer = server;
             syncLog.Add($"{DateTime.Now:h:mm:ss tt}   Waiting for your phone. Scan the code with ZaltaVex Inspect.");
         }
@@ -1251,6 +1256,8 @@ public sealed class MainForm : Form
                 Image = QrBitmap(server.PairingLink), Margin = new Padding(0, 0, 0, 12),
                 AccessibleName = "Pairing QR code"
             };
+            // The page is rebuilt on every sync event, and a PictureBox does not dispose its image.
+            box.Disposed += (_, _) => box.Image?.Dispose();
             pair.Controls.Add(box);
             pair.Controls.Add(InfoRow("This computer", server.Pairing.DesktopName));
             pair.Controls.Add(InfoRow("Network address", string.Join(", ", server.Pairing.Hosts)));

@@ -58,10 +58,11 @@ public sealed class InspectionListItem : Control
         // chevron has room. Each pill is given a 200-wide slot and returns the width it actually
         // used.
         int x = Width - 36;
-        int statusWidth = Ui.DrawPill(g, row.Status, new Font("Segoe UI Semibold", 8.5f), new Rectangle(x - 200, 20, 200, 24), Ui.StatusColours(row.Status).Fore, Ui.StatusColours(row.Status).Back);
+        using var pill = new Font("Segoe UI Semibold", 8.5f);
+        int statusWidth = Ui.DrawPill(g, row.Status, pill, new Rectangle(x - 200, 20, 200, 24), Ui.StatusColours(row.Status).Fore, Ui.StatusColours(row.Status).Back);
         // The type pill sits 8 px to the left of the measured status pill, so the gap stays the
         // same whatever the status text is.
-        int typeWidth = Ui.DrawPill(g, row.Type, new Font("Segoe UI Semibold", 8.5f), new Rectangle(x - statusWidth - 8 - 200, 20, 200, 24), type, typeBg);
+        int typeWidth = Ui.DrawPill(g, row.Type, pill, new Rectangle(x - statusWidth - 8 - 200, 20, 200, 24), type, typeBg);
         // The address and detail text get whatever width is left between the left offset of 68
         // (just past the badge) and the pills. For example, with a width of 600 and pills of 90
         // and 70, that gives 564-90-70-16-68 = 320.
@@ -217,7 +218,7 @@ public sealed class SidebarProfile : Control
             Services.LicenceState.TrialEndingSoon => (Color.FromArgb(253, 224, 71), Color.FromArgb(113, 63, 18)),
             _ => (Color.FromArgb(147, 197, 253), Color.FromArgb(30, 58, 138))
         };
-        Ui.DrawPill(g, status, new Font("Segoe UI Semibold", 8), new Rectangle(avatar.Right + 10, card.Y + 34, 160, 20), pillFore, pillBack, true);
+        using (var f = new Font("Segoe UI Semibold", 8)) Ui.DrawPill(g, status, f, new Rectangle(avatar.Right + 10, card.Y + 34, 160, 20), pillFore, pillBack, true);
     }
 }
 

@@ -93,7 +93,7 @@ public sealed class ModernGrid : DataGridView
         if ((pill || typed) && text.Length > 0)
         {
             (Color bgc, Color fg) = pill ? Ui.StatusColours(text) : Ui.TypeColours(text);
-            Ui.DrawPill(e.Graphics, text, new Font("Segoe UI Semibold", 8.5f), bounds, bgc, fg, true);
+            using (var font = new Font("Segoe UI Semibold", 8.5f)) Ui.DrawPill(e.Graphics, text, font, bounds, bgc, fg, true);
         }
         else
         {
@@ -103,6 +103,8 @@ public sealed class ModernGrid : DataGridView
             var colour = e.ColumnIndex == 0 ? Ui.Text : Color.FromArgb(51, 65, 85);
             TextRenderer.DrawText(e.Graphics, text, font, new Rectangle(e.CellBounds.X + 12, e.CellBounds.Y, e.CellBounds.Width - 16, e.CellBounds.Height),
                 colour, TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
+            // Only the first column's font is made here; Ui.Body is shared and stays.
+            if (e.ColumnIndex == 0) font.Dispose();
         }
         // Without this flag the grid would paint its own content over the custom drawing.
         e.Handled = true;

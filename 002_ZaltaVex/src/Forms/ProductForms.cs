@@ -224,8 +224,9 @@ public sealed class OnboardingForm : Form
                 if (completed)
                     using (var tick = Ui.Icons(9F)) TextRenderer.DrawText(g, "\uE73E", tick, dot, Ui.Navy, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 else
-                    TextRenderer.DrawText(g, (i + 1).ToString(), new("Segoe UI Semibold", 9F), dot, active ? Ui.Blue : Color.FromArgb(165, 190, 230), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-                TextRenderer.DrawText(g, Steps[i], new(active ? "Segoe UI Semibold" : "Segoe UI", 10.5F), new Point(42, y + 4), active ? Color.White : Color.FromArgb(180, 200, 235));
+                    using (var number = new Font("Segoe UI Semibold", 9F)) TextRenderer.DrawText(g, (i + 1).ToString(), number, dot, active ? Ui.Blue : Color.FromArgb(165, 190, 230), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using var label = new Font(active ? "Segoe UI Semibold" : "Segoe UI", 10.5F);
+                TextRenderer.DrawText(g, Steps[i], label, new Point(42, y + 4), active ? Color.White : Color.FromArgb(180, 200, 235));
             }
         }
     }
@@ -264,8 +265,8 @@ public sealed class PhotoViewer : Form
             // SHA-256 shown in the info panel; an existing file at the target is overwritten.
             if (save.ShowDialog(this) == DialogResult.OK) File.Copy(evidence[this.index].FilePath, save.FileName, true);
         }, "\uE896", ButtonVariant.Primary);
-        // KeyPreview lets the form see arrow keys and Escape before the focused button consumes
-        // them.
+        // KeyPreview lets the form see Escape before the focused button consumes it; arrow keys
+        // come through ProcessCmdKey below.
         KeyPreview = true;
         KeyDown += (_, e) =>
         {
@@ -294,6 +295,12 @@ public sealed class PhotoViewer : Form
     /// The PictureBox doesn't dispose its Image, so the last loaded bitmap is released here.
     /// </summary>
     protected override void Dispose(bool disposing) { if (disposing) image.Image?.Dispose(); base.Dispose(disposing); }
+
+    /// <summary>
+    /// Arrow keys are dialog keys: a focused toolbar button would move focus with them before
+    /// KeyDown is raised, so they are handed to KeyDown here first.
+    /// </summary>
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData) { if (keyData is Keys.Left or Keys.Right) { OnKeyDown(new KeyEventArgs(keyData)); return true; } return base.ProcessCmdKey(ref msg, keyData); }
 
     private void Add(string text, Action action, string glyph, ButtonVariant variant = ButtonVariant.Secondary)
     {

@@ -63,7 +63,8 @@ public sealed class StepIndicator : Panel
                     TextRenderer.DrawText(g, "\uE73E", symbol, badge, Color.White,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             else
-                TextRenderer.DrawText(g, (index + 1).ToString(), new Font("Segoe UI Semibold", 9), badge,
+                using (var number = new Font("Segoe UI Semibold", 9))
+                    TextRenderer.DrawText(g, (index + 1).ToString(), number, badge,
                     isCurrent ? Color.White : Ui.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             var font = isCurrent ? new Font("Segoe UI Semibold", 9.5f) : new Font("Segoe UI", 9.5f);
             try

@@ -74,7 +74,9 @@ public static class BackupService
    using(var c=Database.Open()){using var cmd=c.CreateCommand();cmd.CommandText="PRAGMA wal_checkpoint(TRUNCATE)";cmd.ExecuteNonQuery();}
    // The WAL checkpoint has already folded pending changes into the main file, so moving only the
    // .db file carries every committed row; pools are cleared so no open handle blocks the move.
-   SqliteConnection.ClearAllPools();oldDb=Path.Combine(temp,"previous.db");File.Move(Database.DbPath,oldDb);oldEv=Path.Combine(temp,"PreviousEvidence");Directory.Move(Database.EvidenceRoot,oldEv);
+   // If the evidence folder cannot be moved aside, the live database goes back before the finally
+   // block deletes the restore folder it was moved into.
+   SqliteConnection.ClearAllPools();oldDb=Path.Combine(temp,"previous.db");File.Move(Database.DbPath,oldDb);oldEv=Path.Combine(temp,"PreviousEvidence");try{Directory.Move(Database.EvidenceRoot,oldEv);}catch{File.Move(oldDb,Database.DbPath);throw;}
    try{
    File.Move(restoredDb,Database.DbPath);var evidence=Path.Combine(temp,"Evidence");if(Directory.Exists(evidence))Directory.Move(evidence,Database.EvidenceRoot);else Directory.CreateDirectory(Database.EvidenceRoot);
    Database.Initialize();WorkspaceService.Audit("Restore performed");return;

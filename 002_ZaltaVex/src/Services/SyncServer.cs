@@ -47,6 +47,7 @@ public sealed class SyncServer : IAsyncDisposable
     string device;
     int failures;
     bool disposed;
+    bool ended;
 
     SyncServer(WebApplication app, X509Certificate2 certificate, PairingInfo pairing,
         byte[] tokenBytes, Func<bool> canWrite, TimeSpan pairingWindow)
@@ -216,9 +217,9 @@ public sealed class SyncServer : IAsyncDisposable
 
     async Task EndAsync(string reason)
     {
-        // The guard stops Ended from being raised again after DisposeAsync has begun; the disposed
-        // flag is not locked, so two callers at the same moment can both get past it.
-        if (disposed) return;
+        // The guard, taken under the lock, raises Ended once and never after DisposeAsync has begun,
+        // even when two callers arrive at the same moment.
+        lock (gate) { if (disposed || ended) return; ended = true; }
         Ended?.Invoke(reason);
         await DisposeAsync();
     }
@@ -444,9 +445,9 @@ public sealed class SyncServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (disposed) return;
-        // Set before any await, so a repeated call that arrives during shutdown returns at once.
-        disposed = true;
+        // Checked and set under the lock before any await, so a repeated or concurrent call returns
+        // at once.
+        lock (gate) { if (disposed) return; disposed = true; }
         idleTimer.Dispose();
         try
         {

@@ -17,7 +17,7 @@ public sealed class WorkspaceService
  /// A missing row or a null Details column both deserialize as "{}", which gives default
  /// PropertyDetails.
  /// </summary>
- public PropertyDetails Details(long id){using var c=Database.Open();using var q=c.CreateCommand();q.CommandText="SELECT Details FROM Properties WHERE Id=$id";q.Parameters.AddWithValue("$id",id);return JsonSerializer.Deserialize<PropertyDetails>(q.ExecuteScalar()?.ToString()??"{}")??new();}
+ public PropertyDetails Details(long id){using var c=Database.Open();using var q=c.CreateCommand();q.CommandText="SELECT Details FROM Properties WHERE Id=$id";q.Parameters.AddWithValue("$id",id);return JsonSerializer.Deserialize<PropertyDetails>(q.ExecuteScalar() as string??"{}")??new();}
  /// <summary>
  /// Replaces the whole Details JSON; an Id with no matching row updates nothing, and no error is
  /// raised.
