@@ -93,7 +93,8 @@ public sealed class SyncClient : IDisposable
             {
                 (string host, HelloResponse hello) = await winner.ConfigureAwait(false);
                 // The first address whose hello succeeds wins; attempts still running are left to
-                // finish or be cancelled by the shared deadline.
+                // finish or be cancelled by the shared deadline, and its source is released after.
+                _ = Task.WhenAll(attempts).ContinueWith(_ => cts.Dispose(), TaskScheduler.Default);
                 return new SyncClient(http, info.Token, new Uri($"https://{host}:{info.Port}/"))
                 {
                     DesktopName = hello.DesktopName,
@@ -110,6 +111,7 @@ public sealed class SyncClient : IDisposable
         // Reached only when every address failed or the deadline passed, so the HttpClient is
         // disposed here rather than handed to a client.
         cts.Cancel();
+        cts.Dispose();
         http.Dispose();
         throw new SyncException("No address from the pairing code worked.", null, null);
     }

@@ -72,9 +72,11 @@ public static class SyncHash
               .Append(N(r.Condition)).Append('|').Append(N(r.Cleanliness)).Append('|')
               .Append(N(r.Notes)).Append('\n');
         }
-        // Ordered by photo hash, then room, so insertion order never affects the digest.
+        // Ordered by photo hash, then room, then the rest of the line, so insertion order never
+        // affects the digest, even for one file used twice in a room.
         foreach (var ph in i.Photos.OrderBy(p => p.Sha256.ToLowerInvariant(), StringComparer.Ordinal)
-                 .ThenBy(p => p.RoomName.ToLowerInvariant(), StringComparer.Ordinal))
+                 .ThenBy(p => p.RoomName.ToLowerInvariant(), StringComparer.Ordinal)
+                 .ThenBy(p => $"{N(p.Item)}|{N(p.Condition)}|{N(p.Notes)}|{N(p.Tags)}|{(p.IsIssue ? '1' : '0')}", StringComparer.Ordinal))
         {
             sb.Append("F|").Append(ph.Sha256.ToLowerInvariant()).Append('|')
               .Append(N(ph.RoomName).ToLowerInvariant()).Append('|')
