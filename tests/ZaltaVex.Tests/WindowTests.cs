@@ -176,7 +176,7 @@ public class WindowTests
             form.Controls.Add(page); form.Show();
             // Mono's own Save dialog is accepted as soon as it opens.
             using var accept = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
-            accept.Tick += (_, _) => { if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not null && f != form && f.Visible && All(f).OfType<Button>().Any(b => b.Text == "Save")) is { } dialog) Click(dialog, "Save"); };
+            accept.Tick += (_, _) => { if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible && All(f).OfType<Button>().Any(b => b.Text == "Save")) is { } dialog) Click(dialog, "Save"); };
             // A file where the Reports folder belongs makes every report fail to save.
             Directory.Move(Database.ReportsRoot, Database.ReportsRoot + ".away"); File.WriteAllText(Database.ReportsRoot, "");
             try
