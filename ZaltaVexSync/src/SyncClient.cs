@@ -71,9 +71,9 @@ public sealed class SyncClient : IDisposable
         {
             using var request = new HttpRequestMessage(
                 HttpMethod.Get, $"https://{host}:{info.Port}/api/v1/hello");
-            request.Headers.Add("X-Sync-Token", info.Token);
+            request.Headers.Add(SyncProtocol.TokenHeader, info.Token);
             // The name is escaped because header values must stay plain ASCII.
-            request.Headers.Add("X-Sync-Device", Uri.EscapeDataString(deviceName));
+            request.Headers.Add(SyncProtocol.DeviceHeader, Uri.EscapeDataString(deviceName));
             using HttpResponseMessage response = await http.SendAsync(request, cts.Token).ConfigureAwait(false);
             HelloResponse hello = await ReadAsync<HelloResponse>(response, cts.Token).ConfigureAwait(false);
             return (host, hello);
@@ -113,7 +113,7 @@ public sealed class SyncClient : IDisposable
         cts.Cancel();
         cts.Dispose();
         http.Dispose();
-        throw new SyncException("No address from the pairing code worked.", null, null);
+        throw new SyncException("No address from the pairing code worked.");
     }
 
     /// <summary>
@@ -124,7 +124,7 @@ public sealed class SyncClient : IDisposable
         new(method, new Uri(baseUri, path))
         {
             Content = content,
-            Headers = { { "X-Sync-Token", token } },
+            Headers = { { SyncProtocol.TokenHeader, token } },
         };
 
     private static async Task<T> ReadAsync<T>(HttpResponseMessage response, CancellationToken ct)
@@ -171,7 +171,7 @@ public sealed class SyncClient : IDisposable
     private async Task<T> SendJsonAsync<T>(HttpMethod method, string path, object body, CancellationToken ct)
     {
         using HttpRequestMessage request = Request(
-            method, path, System.Net.Http.Json.JsonContent.Create(body, body.GetType(), options: SyncJson.Options));
+            method, path, JsonContent.Create(body, body.GetType(), options: SyncJson.Options));
         using HttpResponseMessage response = await http.SendAsync(request, ct).ConfigureAwait(false);
         return await ReadAsync<T>(response, ct).ConfigureAwait(false);
     }
@@ -226,7 +226,7 @@ public sealed class SyncClient : IDisposable
             total += read;
             // The cap is 64 MiB (67,108,864 bytes); bytes already written to the destination stay
             // there when this throws.
-            if (total > 64L * 1024 * 1024)
+            if (total > SyncProtocol.MaxFileBytes)
             {
                 throw new SyncException("A file from the computer is larger than allowed.");
             }

@@ -3,10 +3,9 @@ namespace ZaltaVex.Data;
 public static class Database
 {
  /// <summary>
- /// This is written to AppSettings after migrating and must stay equal to
- /// Migrations.CurrentVersion.
+ /// This is written to AppSettings after migrating.
  /// </summary>
- public const int SchemaVersion = 5;
+ public const int SchemaVersion = Migrations.CurrentVersion;
  /// <summary>
  /// ZALTAVEX_DATA_ROOT overrides the location. Every path below is fixed when the class is first
  /// used, so the variable must be set before then.

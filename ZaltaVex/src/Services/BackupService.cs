@@ -21,7 +21,7 @@ public static class BackupService
    Copy(Database.EvidenceRoot,Path.Combine(temp,"Evidence"));
    // Keys use forward slashes so they match zip entry names when the archive is validated.
    var shas=Directory.GetFiles(temp,"*",SearchOption.AllDirectories).ToDictionary(p=>Path.GetRelativePath(temp,p).Replace('\\','/'),Hash);
-   File.WriteAllText(Path.Combine(temp,"manifest.json"),JsonSerializer.Serialize(new Manifest(5,DateTime.UtcNow,Database.Root,shas)));
+   File.WriteAllText(Path.Combine(temp,"manifest.json"),JsonSerializer.Serialize(new Manifest(Database.SchemaVersion,DateTime.UtcNow,Database.Root,shas)));
    var output=Path.GetFullPath(target); Directory.CreateDirectory(Path.GetDirectoryName(output)!);
    // Writing to a .partial file and then moving it means an interrupted zip never leaves a
    // truncated archive under the target name.
@@ -31,7 +31,7 @@ public static class BackupService
  }
  public static Manifest Validate(string archive)
  {
-  using var zip=ZipFile.OpenRead(archive); var entry=zip.GetEntry("manifest.json")??throw new InvalidDataException("Backup manifest is missing. Use a current ZaltaVex backup."); using var mstream=entry.Open(); var m=JsonSerializer.Deserialize<Manifest>(mstream)??throw new InvalidDataException("Invalid manifest."); if(m.SchemaVersion>5)throw new InvalidDataException("This backup needs a newer ZaltaVex version.");
+  using var zip=ZipFile.OpenRead(archive); var entry=zip.GetEntry("manifest.json")??throw new InvalidDataException("Backup manifest is missing. Use a current ZaltaVex backup."); using var mstream=entry.Open(); var m=JsonSerializer.Deserialize<Manifest>(mstream)??throw new InvalidDataException("Invalid manifest."); if(m.SchemaVersion>Database.SchemaVersion)throw new InvalidDataException("This backup needs a newer ZaltaVex version.");
   // Entry names are compared case-insensitively, so two names differing only by case count as
   // duplicates; rooted, drive-qualified or parent-relative names are refused before extraction.
   var names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);foreach(var e in zip.Entries){var n=e.FullName.Replace('\\','/');if(n.StartsWith('/')||n.Contains(':')||n.Split('/').Contains("..")||!names.Add(n))throw new InvalidDataException("Unsafe or duplicated backup path.");

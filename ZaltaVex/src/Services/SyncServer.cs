@@ -170,7 +170,7 @@ public sealed class SyncServer : IAsyncDisposable
             k.AddServerHeader = false;
             // 64 MiB for a staged file plus 1 KiB of slack; JSON bodies are capped separately at 8
             // MiB in ReadJson.
-            k.Limits.MaxRequestBodySize = 64L * 1024 * 1024 + 1024;
+            k.Limits.MaxRequestBodySize = SyncProtocol.MaxFileBytes + 1024;
             // A small cap for a single paired phone; extra connections beyond eight are refused by
             // Kestrel.
             k.Limits.MaxConcurrentConnections = 8;
@@ -230,7 +230,7 @@ public sealed class SyncServer : IAsyncDisposable
     bool TokenMatches(HttpContext ctx)
     {
         var supplied = System.Text.Encoding.ASCII.GetBytes(
-            ctx.Request.Headers["X-Sync-Token"].ToString());
+            ctx.Request.Headers[SyncProtocol.TokenHeader].ToString());
         // FixedTimeEquals needs equal lengths, so a length mismatch is rejected first; the
         // comparison then takes the same time wherever the bytes differ. The code is 32 lowercase
         // hex characters, from 16 random bytes.
@@ -285,7 +285,7 @@ public sealed class SyncServer : IAsyncDisposable
 
         app.MapGet("/api/v1/hello", (HttpContext ctx) =>
         {
-            var name = Uri.UnescapeDataString(ctx.Request.Headers["X-Sync-Device"].ToString());
+            var name = Uri.UnescapeDataString(ctx.Request.Headers[SyncProtocol.DeviceHeader].ToString());
             // The header is percent-decoded first, so escaped control characters are also removed;
             // a name that ends up empty becomes "Phone".
             name = new string(name.Where(c => !char.IsControl(c)).Take(40).ToArray()).Trim();
@@ -424,7 +424,7 @@ public sealed class SyncServer : IAsyncDisposable
     static async Task<T> ReadJson<T>(HttpContext ctx) where T : class
     {
         // A null result means too large or malformed JSON, and callers answer 400 either way.
-        if (ctx.Request.ContentLength > 8L * 1024 * 1024) return null;
+        if (ctx.Request.ContentLength > SyncProtocol.MaxJsonBytes) return null;
         try
         {
             using var buffer = new MemoryStream();
@@ -435,7 +435,7 @@ public sealed class SyncServer : IAsyncDisposable
                 // Checked before writing, so the buffer never grows past 8 MiB even when
                 // Content-Length is absent or understated; the header check above only rejects
                 // declared oversize bodies early.
-                if (buffer.Length + read > 8 * 1024 * 1024) return null;
+                if (buffer.Length + read > SyncProtocol.MaxJsonBytes) return null;
                 buffer.Write(chunk, 0, read);
             }
             return JsonSerializer.Deserialize<T>(buffer.ToArray(), SyncJson.Options);
