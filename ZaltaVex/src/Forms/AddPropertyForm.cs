@@ -24,7 +24,7 @@ public sealed class AddPropertyForm : ModernDialog
     readonly Label photoHint = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Ui.Muted, Font = Ui.Small, BackColor = Ui.Pale };
     string cover = "";
     public AddPropertyForm(Property? p = null) : base(p == null ? "Add New Property" : "Edit Property",
-        p == null ? "Enter the address and details. Fields marked * are required." : $"Update the details for {p.Address}.", "\uEC06", new Size(960, 720))
+        p == null ? "Enter the address and details. Fields marked * are required." : $"Update the details for {p.Address}.", Glyph.Properties, new Size(960, 720))
     {
         id = p?.Id ?? 0; MinimumSize = new(880, 640);
         // A new property starts from empty details; an edited one loads its stored details, and
@@ -60,7 +60,7 @@ public sealed class AddPropertyForm : ModernDialog
         Body.AutoScroll = false; Body.Controls.Add(g);
         // DialogResult.None keeps the dialog open on click, so Save decides whether it closes and
         // a failed validation leaves the user on the form.
-        var save = AddAction(p == null ? "Save Property" : "Save Changes", ButtonVariant.Primary, "\uE74E", DialogResult.None);
+        var save = AddAction(p == null ? "Save Property" : "Save Changes", ButtonVariant.Primary, Glyph.Save, DialogResult.None);
         var cancel = AddAction("Cancel", ButtonVariant.Secondary, null, DialogResult.Cancel);
         save.Click += (_, _) => Save();
         AcceptButton = save; CancelButton = cancel;
@@ -72,7 +72,7 @@ public sealed class AddPropertyForm : ModernDialog
         var picture = new RoundedPanel { Dock = DockStyle.Top, Height = 190, Padding = new(1), BackColor = Ui.Pale, Radius = 10 };
         picture.Controls.Add(photo); picture.Controls.Add(photoHint); photoHint.Text = "No cover photo\n\nDrop an image here or choose a file";
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 50, Padding = new(0, 10, 0, 0), BackColor = Color.White };
-        var choose = Ui.Button("Choose Photo", ButtonVariant.Secondary, "\uEB9F"); choose.Width = 132; choose.Margin = new(0, 0, 8, 0);
+        var choose = Ui.Button("Choose Photo", ButtonVariant.Secondary, Glyph.Photo); choose.Width = 132; choose.Margin = new(0, 0, 8, 0);
         var remove = Ui.Button("Remove", ButtonVariant.Ghost); remove.Width = 88;
         choose.Click += (_, _) => { using var dialog = new OpenFileDialog { Filter = "Property photos|*.jpg;*.jpeg;*.png;*.bmp" }; if (dialog.ShowDialog(this) == DialogResult.OK) SetCover(dialog.FileName); };
         // Clearing cover means Details reports no cover photo; a file already copied into the

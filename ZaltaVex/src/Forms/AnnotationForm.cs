@@ -19,7 +19,7 @@ public sealed class AnnotationForm : Form
         Text = "Annotate — original stays unchanged";
         ClientSize = new Size(1000, 760);
         canvas.Image = Ui.LoadPhoto(e.FilePath);
-        var save = Ui.Button("Save circle overlays", ButtonVariant.Primary, "\uE74E");
+        var save = Ui.Button("Save circle overlays", ButtonVariant.Primary, Glyph.Save);
         save.Dock = DockStyle.Bottom;
         save.Height = 44;
         save.Click += (_, _) =>

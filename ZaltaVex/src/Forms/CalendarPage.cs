@@ -36,9 +36,9 @@ public sealed class CalendarPage : UserControl
         header.Controls.Add(subtitle);
 
         var nav = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, BackColor = Ui.Pale, Padding = new Padding(0, 6, 0, 0) };
-        var prev = Ui.Button("", ButtonVariant.Secondary, "\uE72B"); prev.Width = 44;
-        var today = Ui.Button("Today", ButtonVariant.Secondary, "\uE787");
-        var next = Ui.Button("", ButtonVariant.Secondary, "\uE72A"); next.Width = 44;
+        var prev = Ui.Button("", ButtonVariant.Secondary, Glyph.Back); prev.Width = 44;
+        var today = Ui.Button("Today", ButtonVariant.Secondary, Glyph.Calendar);
+        var next = Ui.Button("", ButtonVariant.Secondary, Glyph.Forward); next.Width = 44;
         prev.AccessibleName = "Previous month";
         next.AccessibleName = "Next month";
         foreach (var b in new[] { prev, today, next })

@@ -158,7 +158,7 @@ public sealed class ModernComboBox : ComboBox
             Enabled ? Ui.Text : Ui.Subtle,
             TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         using (var chevron = Ui.Icons(8.5f))
-            TextRenderer.DrawText(g, "\uE70D", chevron, new Rectangle(Width - 30, 0, 22, Height),
+            TextRenderer.DrawText(g, Glyph.ChevronDown, chevron, new Rectangle(Width - 30, 0, 22, Height),
                 Ui.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 

@@ -8,14 +8,14 @@ public sealed class InputDialog : ModernDialog
 {
     private readonly ModernTextBox input = new();
 
-    private InputDialog(string title, string label) : base(title, label, "\uE70F", new Size(560, 260))
+    private InputDialog(string title, string label) : base(title, label, Glyph.Edit, new Size(560, 260))
     {
         // PINs are typed hidden, as in the sign-in window.
         input.UseSystemPasswordChar = label.Contains("PIN");
         var grid = new FieldGrid(1);
         grid.Add(label, input);
         Body.Controls.Add(grid);
-        AcceptButton = AddAction("OK", ButtonVariant.Primary, "\uE73E", DialogResult.OK);
+        AcceptButton = AddAction("OK", ButtonVariant.Primary, Glyph.Check, DialogResult.OK);
         CancelButton = AddAction("Cancel", ButtonVariant.Secondary, null, DialogResult.Cancel);
         Shown += (_, _) => input.Focus();
     }
@@ -30,7 +30,7 @@ public sealed class InputDialog : ModernDialog
 /// <summary>Changes the sign-in PIN after checking the current one.</summary>
 public sealed class ChangePinForm : ModernDialog
 {
-    public ChangePinForm() : base("Change PIN", "Your PIN is salted and hashed on this computer.", "\uE72E", new Size(600, 450))
+    public ChangePinForm() : base("Change PIN", "Your PIN is salted and hashed on this computer.", Glyph.Lock, new Size(600, 450))
     {
         ModernTextBox current = new() { UseSystemPasswordChar = true }, pin = new() { UseSystemPasswordChar = true }, confirm = new() { UseSystemPasswordChar = true };
         var grid = new FieldGrid(1);
@@ -38,7 +38,7 @@ public sealed class ChangePinForm : ModernDialog
         var pinFrame = grid.Add("New PIN", pin, 1, true, "At least 4 characters.");
         var confirmFrame = grid.Add("Confirm new PIN", confirm, 1, true);
         Body.Controls.Add(grid);
-        var save = AddAction("Save PIN", ButtonVariant.Primary, "\uE74E");
+        var save = AddAction("Save PIN", ButtonVariant.Primary, Glyph.Save);
         CancelButton = AddAction("Cancel", ButtonVariant.Secondary, null, DialogResult.Cancel);
         AcceptButton = save;
         save.Click += (_, _) =>
@@ -59,11 +59,11 @@ public sealed class ChangePinForm : ModernDialog
 public sealed class RegistrationForm : ModernDialog
 {
     public RegistrationForm(bool expired) : base(expired ? "Your free trial has ended" : "Register ZaltaVex",
-        expired ? "Your records are safe. Activate a licence to keep adding and editing them." : "Buy a licence key, then activate it on this computer.", "\uE8D7", new Size(640, 560))
+        expired ? "Your records are safe. Activate a licence to keep adding and editing them." : "Buy a licence key, then activate it on this computer.", Glyph.Licence, new Size(640, 560))
     {
         var stack = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Color.White };
         stack.Controls.Add(new Label { Text = "Don't have a key yet? Buy one on the publisher's website; it appears on screen as soon as payment is confirmed.", AutoSize = true, MaximumSize = new Size(560, 0), ForeColor = Ui.Muted, Margin = new Padding(0, 0, 0, 8), UseMnemonic = false });
-        var buy = Ui.Button("Buy Key", ButtonVariant.Secondary, "\uE7BF"); buy.Click += (_, _) => PublisherLinks.Buy(); buy.Margin = new Padding(0, 0, 0, 16);
+        var buy = Ui.Button("Buy Key", ButtonVariant.Secondary, Glyph.Cart); buy.Click += (_, _) => PublisherLinks.Buy(); buy.Margin = new Padding(0, 0, 0, 16);
         stack.Controls.Add(buy);
         var panel = new ActivationPanel(true);
         panel.Activated += () => DialogResult = DialogResult.OK;
@@ -94,7 +94,7 @@ public sealed class ActivationPanel : FlowLayoutPanel
         var emailFrame = grid.Add("Email used to buy", email, 1, true);
         var keyFrame = grid.Add("Licence key", key, 1, true);
         var message = new Label { AutoSize = true, MaximumSize = new Size(width, 0), Margin = new Padding(0, 4, 0, 8), UseMnemonic = false };
-        var activate = Ui.Button("Activate", ButtonVariant.Primary, "\uE8D7");
+        var activate = Ui.Button("Activate", ButtonVariant.Primary, Glyph.Licence);
         activate.Click += async (_, _) =>
         {
             emailFrame.Error = email.Text.Trim().Length == 0; keyFrame.Error = key.Text.Trim().Length == 0;

@@ -6,7 +6,7 @@ namespace ZaltaVex.Forms;
 /// </summary>
 public sealed class EmptyStatePanel : Panel
 {
-    public EmptyStatePanel(string title, string detail, string action, Action click, string glyph = "\uEC06")
+    public EmptyStatePanel(string title, string detail, string action, Action click, string glyph = Glyph.Properties)
     {
         Dock = DockStyle.Fill;
         BackColor = Color.White;
@@ -48,7 +48,7 @@ public sealed class EmptyStatePanel : Panel
                 }
             }
         }, 0, 2);
-        var button = Ui.Button(action, ButtonVariant.Primary, "\uE710");
+        var button = Ui.Button(action, ButtonVariant.Primary, Glyph.Add);
         button.Anchor = AnchorStyles.None;
         // The caller's action runs on every click; the panel keeps no state of its own.
         button.Click += (_, _) => click();

@@ -17,7 +17,7 @@ public sealed class EvidenceEditor : ModernDialog
     /// <summary>
     /// Edits the given item in place; its fields change only when Save passes the room check.
     /// </summary>
-    public EvidenceEditor(EvidenceItem item) : base(L("frmEvidence.Title", "Photo details"), "", "\uE70F", new Size(640, 470))
+    public EvidenceEditor(EvidenceItem item) : base(L("frmEvidence.Title", "Photo details"), "", Glyph.Edit, new Size(640, 470))
     {
         var name = new Label
         {
@@ -43,7 +43,7 @@ public sealed class EvidenceEditor : ModernDialog
         fields.Add(L("frmEvidence.Condition", "Condition"), condition);
         fields.Add(L("frmEvidence.Notes", "Notes"), notes, 2, height: 56);
 
-        var save = AddAction(L("frmEvidence.Save", "Save"), ButtonVariant.Primary, "\uE74E");
+        var save = AddAction(L("frmEvidence.Save", "Save"), ButtonVariant.Primary, Glyph.Save);
         CancelButton = AddAction("Cancel", ButtonVariant.Secondary, null, DialogResult.Cancel);
         save.Click += (_, _) =>
         {

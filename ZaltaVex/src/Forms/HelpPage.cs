@@ -52,7 +52,7 @@ public sealed class HelpPage : UserControl
         // Docked to the bottom of the 125-pixel panel, so the status text sits below both buttons
         // placed at y=6.
         playbackStatus=new Label{Text="Available offline · English captions · Opens in your default video player",ForeColor=Color.SlateGray,Font=Ui.Small,AutoSize=false,Dock=DockStyle.Bottom,Height=65};
-        course=Ui.Button("Watch the video",ButtonVariant.Secondary,"\uE72A"); course.Name="WatchCourse";
+        course=Ui.Button("Watch the video",ButtonVariant.Secondary,Glyph.Forward); course.Name="WatchCourse";
         course.SetBounds(292,6,260,44);
         course.Click += (_,_)=>
         {
@@ -81,7 +81,7 @@ public sealed class HelpPage : UserControl
         };
         search.TextChanged += (_,_)=>BuildNavigation();
         var side = new RoundedPanel{Dock=DockStyle.Left,Width=262,Padding=new Padding(14)};
-        side.Controls.Add(navigation); side.Controls.Add(new InputFrame(search,38,"\uE721"){Dock=DockStyle.Top});
+        side.Controls.Add(navigation); side.Controls.Add(new InputFrame(search,38,Glyph.Search){Dock=DockStyle.Top});
         var title=new Label{Text="Help & learning centre",Font=Ui.H1,ForeColor=Ui.Text,AutoSize=true,Location=new Point(0,0),UseMnemonic=false};
         var subtitle=new Label{Text="Practical guidance for every stage of your inspection workflow.",Font=Ui.Body,ForeColor=Ui.Muted,AutoSize=true,Location=new Point(2,42)};
         var heading=new Panel{Dock=DockStyle.Top,Height=84,BackColor=Ui.Pale};heading.Controls.Add(title);heading.Controls.Add(subtitle);

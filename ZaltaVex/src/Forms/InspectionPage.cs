@@ -49,12 +49,12 @@ public sealed class InspectionPage : UserControl
         Button Button(string text, Action action, ButtonVariant variant, string glyph) { Button b=Ui.Button(text,variant,glyph); b.Height=40; b.Margin=new(10,0,0,0); b.Click+=(_,_)=>action(); buttons.Controls.Add(b); return b; }
         // With right-to-left flow, the first button added sits furthest right, so Complete ends up
         // at the outer edge.
-        Button("Complete", () => ShowStage("Complete"), ButtonVariant.Success, "\uE930");
+        Button("Complete", () => ShowStage("Complete"), ButtonVariant.Success, Glyph.Completed);
         // The open room is saved before leaving for the report or timeline, so the report sees the
         // latest notes.
-        Button("Report", () => { SaveRoom(); report(); }, ButtonVariant.Secondary, "\uEA90");
-        Button("Review", () => ShowStage("Review"), ButtonVariant.Secondary, "\uE9D5");
-        Button("Timeline", () => { SaveRoom(); back(); }, ButtonVariant.Ghost, "\uE72B");
+        Button("Report", () => { SaveRoom(); report(); }, ButtonVariant.Secondary, Glyph.Pdf);
+        Button("Review", () => ShowStage("Review"), ButtonVariant.Secondary, Glyph.Inspections);
+        Button("Timeline", () => { SaveRoom(); back(); }, ButtonVariant.Ghost, Glyph.Back);
         header.Controls.Add(buttons);
 
         // Left rooms rail.
@@ -62,7 +62,7 @@ public sealed class InspectionPage : UserControl
         Label railTitle = new() { Text="Rooms", Dock=DockStyle.Top, Height=28, Font=Ui.H2, ForeColor=Ui.Text, Padding=new(4,0,0,0), UseMnemonic=false };
         rooms.DrawItem += DrawRoom;
         rooms.SelectedIndexChanged += (_,_) => SelectRoom();
-        Button add = Ui.Button("Add custom room", ButtonVariant.Secondary, "\uE710");
+        Button add = Ui.Button("Add custom room", ButtonVariant.Secondary, Glyph.Add);
         add.Dock = DockStyle.Bottom; add.Height = 40;
         add.Click += (_,_) =>
         {
@@ -80,7 +80,7 @@ public sealed class InspectionPage : UserControl
         cleanliness.Items.AddRange(new object[]{"Not Inspected","Clean","Fair","Needs cleaning"});
         Panel roomTop = new() { Dock=DockStyle.Top, Height=58, BackColor=Color.White };
         roomTop.Controls.Add(roomTitle); roomTop.Controls.Add(status);
-        Button upload = Ui.Button("Add Photos", ButtonVariant.Primary, "\uE722"); upload.Dock = DockStyle.Right; upload.Height = 40;
+        Button upload = Ui.Button("Add Photos", ButtonVariant.Primary, Glyph.Camera); upload.Dock = DockStyle.Right; upload.Height = 40;
         upload.Click += async (_,_) =>
         {
             if (!AllowEdit()) return; if (current == null) return;
@@ -98,7 +98,7 @@ public sealed class InspectionPage : UserControl
         notes.PlaceholderText = "Observations for this room — condition, marks, damage, repairs…";
         InputFrame notesFrame = new(notes, 66) { Dock=DockStyle.Fill };
         Panel saveRow = new() { Dock=DockStyle.Right, Width=150, BackColor=Color.White, Padding=new(12,26,0,0) };
-        ModernButton save = Ui.Button("Save Room", ButtonVariant.Primary, "\uE74E"); save.Dock=DockStyle.Top; save.Height=40;
+        ModernButton save = Ui.Button("Save Room", ButtonVariant.Primary, Glyph.Save); save.Dock=DockStyle.Top; save.Height=40;
         save.Click += (_,_) => { SaveRoom(); rooms.Invalidate(); notify($"{current?.Name ?? "Room"} saved."); };
         saveRow.Controls.Add(save);
         Panel noteWrap = new() { Dock=DockStyle.Fill, BackColor=Color.White };
@@ -164,7 +164,7 @@ public sealed class InspectionPage : UserControl
             form.Add("Inspector", inspector, 1, height: 38);
             form.EndRow();
             form.Add("General notes", general, 2, height: 120);
-            ModernButton save = Ui.Button("Save & Continue", ButtonVariant.Primary, "\uE74E");
+            ModernButton save = Ui.Button("Save & Continue", ButtonVariant.Primary, Glyph.Save);
             save.Click += (_,_) => { if (!AllowEdit()) return;
                 inspection.Type=type.Text; inspection.InspectionDate=date.Value; inspection.Inspector=inspector.Text; inspection.GeneralNotes=general.Text;
                 service.UpdateInspection(inspection);
@@ -186,8 +186,8 @@ public sealed class InspectionPage : UserControl
         // Inspected'".
         int assessed = rooms.Count(r => r.Condition != "Not Inspected");
         FlowLayoutPanel stageButtons = new() { Dock=DockStyle.Bottom, Height=56, BackColor=Color.White, Padding=new(0,12,0,0) };
-        ModernButton reviewBack = Ui.Button("Back to rooms", ButtonVariant.Secondary, "\uE72B"); reviewBack.Click += (_,_) => ShowStage("Rooms");
-        ModernButton next = Ui.Button(step == "Complete" ? "Confirm complete" : "Next: Complete", step == "Complete" ? ButtonVariant.Success : ButtonVariant.Primary, step == "Complete" ? "\uE930" : "\uE76C");
+        ModernButton reviewBack = Ui.Button("Back to rooms", ButtonVariant.Secondary, Glyph.Back); reviewBack.Click += (_,_) => ShowStage("Rooms");
+        ModernButton next = Ui.Button(step == "Complete" ? "Confirm complete" : "Next: Complete", step == "Complete" ? ButtonVariant.Success : ButtonVariant.Primary, step == "Complete" ? Glyph.Completed : Glyph.ChevronRight);
         next.Click += (_,_) =>
         {
             // From Review this button only moves to Complete. The status change happens only on

@@ -21,19 +21,19 @@ public sealed class LoginForm : Form
         side.Controls.Add(new Label { Text = "✓   Room-by-room inspections\n\n✓   Photo evidence you can trust\n\n✓   Compare any inspection dates\n\n✓   Professional PDF reports", Dock = DockStyle.Top, Height = 170, ForeColor = Color.White, Font = Ui.Body, BackColor = Color.Transparent, Padding = new Padding(0, 26, 0, 0) });
         side.Controls.Add(new Label { Text = "Property condition evidence, organised.", Dock = DockStyle.Top, Height = 64, ForeColor = Color.FromArgb(203, 225, 255), Font = new Font("Segoe UI", 13), BackColor = Color.Transparent });
         side.Controls.Add(new Label { Text = "ZaltaVex", Dock = DockStyle.Top, Height = 52, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 24), BackColor = Color.Transparent });
-        side.Controls.Add(new Label { Text = "\uE80F", Dock = DockStyle.Top, Height = 58, ForeColor = Color.White, Font = Ui.Icons(26), BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleLeft });
+        side.Controls.Add(new Label { Text = Glyph.Home, Dock = DockStyle.Top, Height = 58, ForeColor = Color.White, Font = Ui.Icons(26), BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleLeft });
         var form = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = Color.White, Padding = new Padding(60, 0, 60, 0) };
         form.RowStyles.Add(new RowStyle(SizeType.Percent, 50)); form.RowStyles.Add(new RowStyle()); form.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
         var content = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill, BackColor = Color.White };
         content.Controls.Add(new Label { Text = first ? "Create your PIN" : "Welcome back", Font = new Font("Segoe UI Semibold", 20), ForeColor = Ui.Text, AutoSize = true, Margin = new Padding(0, 0, 0, 6) });
         content.Controls.Add(new Label { Text = first ? "Choose a PIN of at least 4 characters to protect access on this computer." : "Enter your PIN to open your workspace.", ForeColor = Ui.Muted, AutoSize = true, MaximumSize = new Size(380, 0), Margin = new Padding(0, 0, 0, 24) });
         content.Controls.Add(new Label { Text = "PIN", Font = Ui.Label, ForeColor = Color.FromArgb(51, 65, 85), AutoSize = true, Margin = new Padding(0, 0, 0, 6) });
-        var frame = new InputFrame(pin, 44, "\uE72E") { Width = 380 }; content.Controls.Add(frame);
+        var frame = new InputFrame(pin, 44, Glyph.Lock) { Width = 380 }; content.Controls.Add(frame);
         var show = new CheckBox { Text = "Show PIN", AutoSize = true, ForeColor = Ui.Muted, Margin = new Padding(0, 10, 0, 0) }; show.CheckedChanged += (_, _) => pin.UseSystemPasswordChar = !show.Checked; content.Controls.Add(show);
         content.Controls.Add(error);
         // The first-run flag is captured when the form is built, so creating a PIN does not switch
         // this window into sign-in mode.
-        var go = Ui.Button(first ? "Create PIN" : "Sign in", ButtonVariant.Primary, first ? "\uE73E" : "\uE72A"); go.Size = new Size(380, 44); go.Margin = new Padding(0, 18, 0, 0); go.Click += (_, _) => Go(first, frame);
+        var go = Ui.Button(first ? "Create PIN" : "Sign in", ButtonVariant.Primary, first ? Glyph.Check : Glyph.Forward); go.Size = new Size(380, 44); go.Margin = new Padding(0, 18, 0, 0); go.Click += (_, _) => Go(first, frame);
         content.Controls.Add(go);
         // Recovery is offered only once a PIN exists, because it checks against a stored recovery
         // hash.

@@ -36,20 +36,20 @@ public sealed class MainForm : Form
         {
             ("Workspace", new[]
             {
-                ("Dashboard", "\uF0E2", (Action)ShowDashboard),
-                ("Properties", "\uEC06", ShowProperties),
-                ("Inspections", "\uE9D5", ShowInspections),
-                ("Compare", "\uE8AB", () => ShowCompare()),
-                ("Reports", "\uE9F9", () => ShowReports()),
-                ("Calendar", "\uE787", ShowCalendar),
+                ("Dashboard", Glyph.Dashboard, (Action)ShowDashboard),
+                ("Properties", Glyph.Properties, ShowProperties),
+                ("Inspections", Glyph.Inspections, ShowInspections),
+                ("Compare", Glyph.Compare, () => ShowCompare()),
+                ("Reports", Glyph.Reports, () => ShowReports()),
+                ("Calendar", Glyph.Calendar, ShowCalendar),
             }),
             ("Manage", new[]
             {
-                ("Sync with Phone", "\uE895", (Action)ShowSync),
-                ("Backup & Restore", "\uEBC4", ShowBackup),
-                ("Settings", "\uE713", ShowSettings),
-                ("Licence", "\uE8D7", ShowLicense),
-                ("Help", "\uE9CE", ShowHelp),
+                ("Sync with Phone", Glyph.Refresh, (Action)ShowSync),
+                ("Backup & Restore", Glyph.Backup, ShowBackup),
+                ("Settings", Glyph.Settings, ShowSettings),
+                ("Licence", Glyph.Licence, ShowLicense),
+                ("Help", Glyph.Help, ShowHelp),
             }),
         };
         // Docked controls are laid out in reverse order of addition, so groups and items are added
@@ -91,7 +91,7 @@ public sealed class MainForm : Form
         });
         status.Controls.Add(new Label
         {
-            Text = "\uE72E", Font = Ui.Icons(9F), ForeColor = Ui.Subtle,
+            Text = Glyph.Lock, Font = Ui.Icons(9F), ForeColor = Ui.Subtle,
             Dock = DockStyle.Right, Width = 38, TextAlign = ContentAlignment.MiddleCenter
         });
         var madeBy = PublisherLinks.Link(
@@ -236,7 +236,7 @@ public sealed class MainForm : Form
     }
 
     private static InputFrame SearchBox(ModernTextBox box, int width) =>
-        new(box, 38, "\uE721") { Width = width, Margin = new Padding(0, 0, 10, 0) };
+        new(box, 38, Glyph.Search) { Width = width, Margin = new Padding(0, 0, 10, 0) };
 
     private static InputFrame Dropdown(ModernComboBox combo, int width) =>
         new(combo, 38) { Width = width, Margin = new Padding(0, 0, 10, 0) };
@@ -269,8 +269,8 @@ public sealed class MainForm : Form
         var page = Page($"{greeting}, {name}!",
             $"{DateTime.Today:dddd, d MMMM yyyy}  ·  Here's what's happening across your properties.",
             out var body,
-            ActionButton("Add Property", () => EditProperty(null, ShowDashboard), ButtonVariant.Secondary, "\uE710"),
-            ActionButton("New Inspection", () => NewInspection(null, ShowDashboard), ButtonVariant.Primary, "\uE710"));
+            ActionButton("Add Property", () => EditProperty(null, ShowDashboard), ButtonVariant.Secondary, Glyph.Add),
+            ActionButton("New Inspection", () => NewInspection(null, ShowDashboard), ButtonVariant.Primary, Glyph.Add));
 
         var grid = new TableLayoutPanel
         {
@@ -291,10 +291,10 @@ public sealed class MainForm : Form
         };
         KpiCard[] kpis =
         [
-            new(props.Count.ToString(), "Properties", "\uEC06", Ui.Blue, Ui.BlueSoft) { Detail = $"{props.Count - archivedCount} active · {archivedCount} archived" },
-            new(all.Count.ToString(), "Inspections", "\uE9D5", Ui.Violet, Ui.VioletSoft) { Detail = $"{completed} completed · {inProgress} in progress" },
-            new(photoCount.ToString(), "Photos", "\uEB9F", Ui.Cyan, Ui.CyanSoft) { Detail = "Fingerprinted evidence" },
-            new(reportCount.ToString(), "Reports", "\uE9F9", Ui.Green, Ui.GreenSoft) { Detail = "PDF and HTML reports" },
+            new(props.Count.ToString(), "Properties", Glyph.Properties, Ui.Blue, Ui.BlueSoft) { Detail = $"{props.Count - archivedCount} active · {archivedCount} archived" },
+            new(all.Count.ToString(), "Inspections", Glyph.Inspections, Ui.Violet, Ui.VioletSoft) { Detail = $"{completed} completed · {inProgress} in progress" },
+            new(photoCount.ToString(), "Photos", Glyph.Photo, Ui.Cyan, Ui.CyanSoft) { Detail = "Fingerprinted evidence" },
+            new(reportCount.ToString(), "Reports", Glyph.Reports, Ui.Green, Ui.GreenSoft) { Detail = "PDF and HTML reports" },
         ];
         Action[] kpiActions =
         [
@@ -318,14 +318,14 @@ public sealed class MainForm : Form
 
         // Recent inspections
         var recent = DashboardCard("Recent inspections", "Your latest inspection activity", out var recentList,
-            all.Count > 0 ? ActionButton("View all", () => Navigate("Inspections", ShowInspections), ButtonVariant.Ghost, "\uE76C") : null);
+            all.Count > 0 ? ActionButton("View all", () => Navigate("Inspections", ShowInspections), ButtonVariant.Ghost, Glyph.ChevronRight) : null);
         if (all.Count == 0)
         {
             recentList.Controls.Add(new EmptyStatePanel(
                 "No inspections yet",
                 props.Count == 0 ? "Start by adding your first property." : "Create your first inspection to start recording evidence.",
                 props.Count == 0 ? "Add Property" : "New Inspection",
-                () => { if (props.Count == 0) EditProperty(null, ShowDashboard); else NewInspection(null, ShowDashboard); }, "\uE9D5"));
+                () => { if (props.Count == 0) EditProperty(null, ShowDashboard); else NewInspection(null, ShowDashboard); }, Glyph.Inspections));
         }
         else
         {
@@ -350,16 +350,16 @@ public sealed class MainForm : Form
         tiles.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
         tiles.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
         tiles.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
-        tiles.Controls.Add(new ActionTile("\uEC06", "Add property", "Create a new property record", Ui.Blue, Ui.BlueSoft, () => EditProperty(null, ShowDashboard)), 0, 0);
-        tiles.Controls.Add(new ActionTile("\uE9D5", "New inspection", "Entry, routine or exit", Ui.Violet, Ui.VioletSoft, () => NewInspection(null, ShowDashboard)), 1, 0);
-        tiles.Controls.Add(new ActionTile("\uE8AB", "Compare dates", "Photos side by side", Ui.Cyan, Ui.CyanSoft, () => Navigate("Compare", ShowCompare)), 0, 1);
-        tiles.Controls.Add(new ActionTile("\uEA90", "Create report", "Preview, PDF or print", Ui.Green, Ui.GreenSoft, () => Navigate("Reports", ShowReports)), 1, 1);
+        tiles.Controls.Add(new ActionTile(Glyph.Properties, "Add property", "Create a new property record", Ui.Blue, Ui.BlueSoft, () => EditProperty(null, ShowDashboard)), 0, 0);
+        tiles.Controls.Add(new ActionTile(Glyph.Inspections, "New inspection", "Entry, routine or exit", Ui.Violet, Ui.VioletSoft, () => NewInspection(null, ShowDashboard)), 1, 0);
+        tiles.Controls.Add(new ActionTile(Glyph.Compare, "Compare dates", "Photos side by side", Ui.Cyan, Ui.CyanSoft, () => Navigate("Compare", ShowCompare)), 0, 1);
+        tiles.Controls.Add(new ActionTile(Glyph.Pdf, "Create report", "Preview, PDF or print", Ui.Green, Ui.GreenSoft, () => Navigate("Reports", ShowReports)), 1, 1);
         actionsBody.Controls.Add(tiles);
         grid.Controls.Add(actionsCard, 2, 1);
 
         // Upcoming
         var upcomingCard = DashboardCard("Upcoming inspections", "Scheduled from today onwards", out var upcomingList,
-            ActionButton("Calendar", () => Navigate("Calendar", ShowCalendar), ButtonVariant.Ghost, "\uE787"));
+            ActionButton("Calendar", () => Navigate("Calendar", ShowCalendar), ButtonVariant.Ghost, Glyph.Calendar));
         upcomingCard.Margin = new Padding(0, 0, 8, 0);
         // DateTime.Today is midnight, so anything dated earlier today still counts as upcoming.
         var upcoming = all.Where(r => r.Date >= DateTime.Today).OrderBy(r => r.Date).Take(3).ToList();
@@ -412,10 +412,10 @@ public sealed class MainForm : Form
         {
             AutoSize = true, WrapContents = false, BackColor = Color.White, Margin = Padding.Empty
         };
-        workspaceButtons.Controls.Add(ActionButton("Back up", () => Navigate("Backup & Restore", ShowBackup), ButtonVariant.Secondary, "\uEBC4"));
+        workspaceButtons.Controls.Add(ActionButton("Back up", () => Navigate("Backup & Restore", ShowBackup), ButtonVariant.Secondary, Glyph.Backup));
         // The Buy Key button appears only while the licence is not activated.
         if (licenceState != LicenceState.Activated)
-            workspaceButtons.Controls.Add(ActionButton("Buy Key", PublisherLinks.Buy, ButtonVariant.Primary, "\uE7BF"));
+            workspaceButtons.Controls.Add(ActionButton("Buy Key", PublisherLinks.Buy, ButtonVariant.Primary, Glyph.Cart));
         stack.Controls.Add(workspaceButtons);
         workspaceBody.Controls.Add(stack);
         grid.Controls.Add(workspaceCard, 2, 2);
@@ -445,7 +445,7 @@ public sealed class MainForm : Form
     private void ShowProperties()
     {
         var page = Page("Properties", "Manage your properties and open their inspection history.", out var body,
-            ActionButton("Add Property", () => EditProperty(null, ShowProperties), ButtonVariant.Primary, "\uE710"));
+            ActionButton("Add Property", () => EditProperty(null, ShowProperties), ButtonVariant.Primary, Glyph.Add));
 
         var search = new ModernTextBox { PlaceholderText = "Search address, suburb or nickname…" };
         var filter = new ModernComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
@@ -511,8 +511,8 @@ public sealed class MainForm : Form
         toolbar.Controls.AddRange([SearchBox(search, 340), Dropdown(state, 130), Dropdown(filter, 170), count]);
         var actionsRow = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, WrapContents = false, BackColor = Color.White, Padding = new Padding(0, 10, 0, 0) };
         actionsRow.Controls.AddRange([
-            ActionButton("Open", () => { if (Selected() is { } p) ShowProperty(p); else toast.ShowMessage("Select a property first."); }, ButtonVariant.Primary, "\uE76C"),
-            ActionButton("Edit", () => { if (Selected() is { } p) EditProperty(p, Load); else toast.ShowMessage("Select a property first."); }, ButtonVariant.Secondary, "\uE70F"),
+            ActionButton("Open", () => { if (Selected() is { } p) ShowProperty(p); else toast.ShowMessage("Select a property first."); }, ButtonVariant.Primary, Glyph.ChevronRight),
+            ActionButton("Edit", () => { if (Selected() is { } p) EditProperty(p, Load); else toast.ShowMessage("Select a property first."); }, ButtonVariant.Secondary, Glyph.Edit),
             ActionButton("Archive / Restore", () =>
             {
                 if (Selected() is not { } p) { toast.ShowMessage("Select a property first."); return; }
@@ -520,13 +520,13 @@ public sealed class MainForm : Form
                 // itself.
                 var d = workspace.Details(p.Id); d.IsArchived = !d.IsArchived; workspace.SaveDetails(p.Id, d);
                 Load(); toast.ShowMessage(d.IsArchived ? "Property archived." : "Property restored.");
-            }, ButtonVariant.Secondary, "\uE8B7"),
+            }, ButtonVariant.Secondary, Glyph.Archive),
             ActionButton("Delete", () =>
             {
                 if (Selected() is not { } p) { toast.ShowMessage("Select a property first."); return; }
                 if (Confirm($"Delete {p.Address} and all of its inspection records?\n\nThis can't be undone. Consider archiving instead."))
                 { properties.Delete(p.Id); Load(); toast.ShowMessage("Property deleted."); }
-            }, ButtonVariant.Danger, "\uE74D"),
+            }, ButtonVariant.Danger, Glyph.Delete),
         ]);
 
         card.Controls.Add(grid);
@@ -544,7 +544,7 @@ public sealed class MainForm : Form
             card.Controls.Clear();
             card.Controls.Add(new EmptyStatePanel("No properties yet",
                 "Add your first property to begin creating inspections, capturing photos and producing reports.",
-                "Add Property", () => EditProperty(null, ShowProperties), "\uEC06"));
+                "Add Property", () => EditProperty(null, ShowProperties), Glyph.Properties));
         }
         Mount(page);
     }
@@ -575,10 +575,10 @@ public sealed class MainForm : Form
         var insp = inspections.GetForProperty(p.Id);
         var page = Page(p.Address, $"{p.Suburb} {p.State} {p.Postcode}  ·  {insp.Count} inspection{(insp.Count == 1 ? "" : "s")}",
             out var body,
-            ActionButton("Back", ShowProperties, ButtonVariant.Ghost, "\uE72B"),
-            ActionButton("Edit", () => EditProperty(p, () => ShowProperty(properties.GetAll("").FirstOrDefault(x => x.Id == p.Id) ?? p)), ButtonVariant.Secondary, "\uE70F"),
-            ActionButton("Compare", () => ShowCompare(p), ButtonVariant.Secondary, "\uE8AB"),
-            ActionButton("New Inspection", () => NewInspection(p, () => ShowProperty(p)), ButtonVariant.Primary, "\uE710"));
+            ActionButton("Back", ShowProperties, ButtonVariant.Ghost, Glyph.Back),
+            ActionButton("Edit", () => EditProperty(p, () => ShowProperty(properties.GetAll("").FirstOrDefault(x => x.Id == p.Id) ?? p)), ButtonVariant.Secondary, Glyph.Edit),
+            ActionButton("Compare", () => ShowCompare(p), ButtonVariant.Secondary, Glyph.Compare),
+            ActionButton("New Inspection", () => NewInspection(p, () => ShowProperty(p)), ButtonVariant.Primary, Glyph.Add));
 
         var panel = new RoundedPanel { Dock = DockStyle.Top, Height = 150, Padding = new Padding(16), Margin = new Padding(0, 0, 0, 16) };
         var photo = new PictureBox
@@ -590,7 +590,7 @@ public sealed class MainForm : Form
             photo.Paint += (_, e) =>
             {
                 using var f = Ui.Icons(26F);
-                TextRenderer.DrawText(e.Graphics, "\uEC06", f, photo.ClientRectangle, Ui.Subtle,
+                TextRenderer.DrawText(e.Graphics, Glyph.Properties, f, photo.ClientRectangle, Ui.Subtle,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             };
         // The loaded image is owned by this box and freed with it, since Clear disposes the page.
@@ -634,8 +634,8 @@ public sealed class MainForm : Form
         grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) OpenSelected(); };
         var toolbar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, WrapContents = false, BackColor = Color.White, Padding = new Padding(0, 10, 0, 0) };
         toolbar.Controls.AddRange([
-            ActionButton("Open inspection", OpenSelected, ButtonVariant.Primary, "\uE76C"),
-            ActionButton("Report", () => { if (grid.CurrentRow?.DataBoundItem is InspectionRow r) ShowReports(p, r.Inspection); }, ButtonVariant.Secondary, "\uEA90"),
+            ActionButton("Open inspection", OpenSelected, ButtonVariant.Primary, Glyph.ChevronRight),
+            ActionButton("Report", () => { if (grid.CurrentRow?.DataBoundItem is InspectionRow r) ShowReports(p, r.Inspection); }, ButtonVariant.Secondary, Glyph.Pdf),
         ]);
         card.Controls.Add(grid);
         card.Controls.Add(toolbar);
@@ -646,7 +646,7 @@ public sealed class MainForm : Form
             card.Controls.Clear();
             card.Controls.Add(new EmptyStatePanel("No inspections for this property",
                 "Create an entry inspection to record the starting condition of each room.",
-                "New Inspection", () => NewInspection(p, () => ShowProperty(p)), "\uE9D5"));
+                "New Inspection", () => NewInspection(p, () => ShowProperty(p)), Glyph.Inspections));
         }
 
         void OpenSelected()
@@ -684,7 +684,7 @@ public sealed class MainForm : Form
     private void ShowInspections()
     {
         var page = Page("Inspections", "Record condition over time. Open an inspection to work room by room.", out var body,
-            ActionButton("New Inspection", () => NewInspection(null, ShowInspections), ButtonVariant.Primary, "\uE710"));
+            ActionButton("New Inspection", () => NewInspection(null, ShowInspections), ButtonVariant.Primary, Glyph.Add));
         var rows = workspace.Inspections("");
 
         var grid = InspectionGrid(rows.OrderByDescending(r => r.Date).ToList());
@@ -724,9 +724,9 @@ public sealed class MainForm : Form
         toolbar.Controls.AddRange([SearchBox(search, 340), Dropdown(status, 150), Dropdown(type, 140), count]);
         var actionsRow = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, WrapContents = false, BackColor = Color.White, Padding = new Padding(0, 10, 0, 0) };
         actionsRow.Controls.AddRange([
-            ActionButton("Open inspection", OpenSelected, ButtonVariant.Primary, "\uE76C"),
-            ActionButton("Property", () => { if (grid.CurrentRow?.DataBoundItem is InspectionRow r) ShowProperty(r.Property); }, ButtonVariant.Secondary, "\uEC06"),
-            ActionButton("Report", () => { if (grid.CurrentRow?.DataBoundItem is InspectionRow r) ShowReports(r.Property, r.Inspection); }, ButtonVariant.Secondary, "\uEA90"),
+            ActionButton("Open inspection", OpenSelected, ButtonVariant.Primary, Glyph.ChevronRight),
+            ActionButton("Property", () => { if (grid.CurrentRow?.DataBoundItem is InspectionRow r) ShowProperty(r.Property); }, ButtonVariant.Secondary, Glyph.Properties),
+            ActionButton("Report", () => { if (grid.CurrentRow?.DataBoundItem is InspectionRow r) ShowReports(r.Property, r.Inspection); }, ButtonVariant.Secondary, Glyph.Pdf),
         ]);
         card.Controls.Add(grid);
         card.Controls.Add(actionsRow);
@@ -739,7 +739,7 @@ public sealed class MainForm : Form
             card.Controls.Clear();
             card.Controls.Add(new EmptyStatePanel("No inspections yet",
                 "An inspection records the condition of each room on a given date, with photos and notes.",
-                "New Inspection", () => NewInspection(null, ShowInspections), "\uE9D5"));
+                "New Inspection", () => NewInspection(null, ShowInspections), Glyph.Inspections));
         }
         Mount(page);
     }
@@ -921,16 +921,16 @@ public sealed class MainForm : Form
             string.IsNullOrEmpty(last)
                 ? "You haven't created a backup yet. We recommend backing up after every inspection."
                 : "Keep at least one recent backup somewhere other than this computer, such as a USB drive or cloud folder.",
-            "\uEBC4", stack);
+            Glyph.Backup, stack);
         status.Controls.Add(InfoRow("Last backup", string.IsNullOrEmpty(last) ? "Never" : last));
         status.Controls.Add(InfoRow("Data location", Database.Root));
 
         // Create
         var create = LicenceCard("Create a backup", CardWidth,
             "Packages your database and every managed photo into a single ZIP file with a checksum manifest.",
-            "\uE896", stack);
+            Glyph.Download, stack);
         // The click action is left empty because an async handler is attached below.
-        var createBtn = ActionButton("Create Backup", () => { }, ButtonVariant.Primary, "\uE74E");
+        var createBtn = ActionButton("Create Backup", () => { }, ButtonVariant.Primary, Glyph.Save);
         createBtn.Click += async (_, _) =>
         {
             using var dialog = new SaveFileDialog { Filter = "ZaltaVex backup|*.zip", FileName = $"ZaltaVex_Backup_{DateTime.Now:yyyyMMdd_HHmm}.zip" };
@@ -957,13 +957,13 @@ public sealed class MainForm : Form
             finally { Enabled = true; }
         };
         create.Controls.Add(ButtonRow(createBtn, ActionButton("Open Backup Folder",
-            () => Process.Start(new ProcessStartInfo(Database.BackupRoot) { UseShellExecute = true }), ButtonVariant.Secondary, "\uED25")));
+            () => Process.Start(new ProcessStartInfo(Database.BackupRoot) { UseShellExecute = true }), ButtonVariant.Secondary, Glyph.Folder)));
 
         // Restore
         var restore = LicenceCard("Restore", CardWidth,
             "Replaces your current records with the contents of a backup. The backup is validated first and a safety copy of your current data is made automatically.",
-            "\uE7BA", stack);
-        var restoreBtn = ActionButton("Restore from Backup…", () => { }, ButtonVariant.Secondary, "\uE895");
+            Glyph.Warning, stack);
+        var restoreBtn = ActionButton("Restore from Backup…", () => { }, ButtonVariant.Secondary, Glyph.Refresh);
         restoreBtn.Click += async (_, _) =>
         {
             using var dialog = new OpenFileDialog { Filter = "ZaltaVex backup|*.zip" };
@@ -999,7 +999,7 @@ public sealed class MainForm : Form
         var stack = CardStack(body);
 
         var profile = LicenceCard("Profile", CardWidth,
-            "Your name is used as the default inspector and appears on reports.", "\uE77B", stack);
+            "Your name is used as the default inspector and appears on reports.", Glyph.Person, stack);
         var name = new ModernTextBox { Text = Database.GetSetting("ProfileName", "") };
         var business = new ModernTextBox { Text = Database.GetSetting("BusinessName", "") };
         var email = new ModernTextBox { Text = Database.GetSetting("ProfileEmail", "") };
@@ -1030,31 +1030,31 @@ public sealed class MainForm : Form
             // The sidebar profile shows the name, so it is refreshed after saving.
             RefreshLicence();
             toast.ShowMessage("Profile saved.");
-        }, ButtonVariant.Primary, "\uE74E")));
+        }, ButtonVariant.Primary, Glyph.Save)));
 
         var security = LicenceCard("Security", CardWidth,
             "Your PIN protects access to ZaltaVex on this computer. It is salted and hashed locally and never sent anywhere.",
-            "\uE72E", stack);
+            Glyph.Lock, stack);
         security.Controls.Add(ButtonRow(ActionButton("Change PIN", () =>
         {
             using var form = new ChangePinForm();
             if (form.ShowDialog(this) == DialogResult.OK) toast.ShowMessage("PIN updated.");
-        }, ButtonVariant.Secondary, "\uE72E")));
+        }, ButtonVariant.Secondary, Glyph.Lock)));
 
         var diagnostics = LicenceCard("Data & diagnostics", CardWidth,
-            "Your records stay on this Windows computer unless you export or back them up.", "\uED25", stack);
+            "Your records stay on this Windows computer unless you export or back them up.", Glyph.Folder, stack);
         diagnostics.Controls.Add(InfoRow("Data folder", Database.Root));
         diagnostics.Controls.Add(ButtonRow(
-            ActionButton("Open Data Folder", () => Process.Start(new ProcessStartInfo(Database.Root) { UseShellExecute = true }), ButtonVariant.Secondary, "\uED25"),
+            ActionButton("Open Data Folder", () => Process.Start(new ProcessStartInfo(Database.Root) { UseShellExecute = true }), ButtonVariant.Secondary, Glyph.Folder),
             ActionButton("Open Logs Folder", () =>
             {
                 var logs = Path.Combine(Database.Root, "Logs");
                 // The logs folder is created first so the shell always has a folder to open.
                 Directory.CreateDirectory(logs);
                 Process.Start(new ProcessStartInfo(logs) { UseShellExecute = true });
-            }, ButtonVariant.Secondary, "\uE8A5")));
+            }, ButtonVariant.Secondary, Glyph.Document)));
 
-        var about = LicenceCard("About ZaltaVex", CardWidth, null, "\uE946", stack);
+        var about = LicenceCard("About ZaltaVex", CardWidth, null, Glyph.Info, stack);
         about.Controls.Add(InfoRow("Product", "ZaltaVex Professional"));
         about.Controls.Add(InfoRow("Version", ZaltaVex.Services.Publisher.Version));
         about.Controls.Add(InfoRow("Licence", LicenseService.StatusText));
@@ -1068,8 +1068,8 @@ public sealed class MainForm : Form
             UseMnemonic = false
         });
         about.Controls.Add(ButtonRow(
-            ActionButton("Email support", () => PublisherLinks.EmailSupport("ZaltaVex support"), ButtonVariant.Secondary, "\uE715"),
-            ActionButton("Visit website", () => PublisherLinks.Open(ZaltaVex.Services.AppConfiguration.Load().WebsiteUrl + "/zaltavex"), ButtonVariant.Ghost, "\uE774")));
+            ActionButton("Email support", () => PublisherLinks.EmailSupport("ZaltaVex support"), ButtonVariant.Secondary, Glyph.Mail),
+            ActionButton("Visit website", () => PublisherLinks.Open(ZaltaVex.Services.AppConfiguration.Load().WebsiteUrl + "/zaltavex"), ButtonVariant.Ghost, Glyph.Globe)));
 
         Mount(page);
     }
@@ -1085,13 +1085,13 @@ public sealed class MainForm : Form
 
         if (state == LicenceState.Activated)
         {
-            var activated = LicenceCard("This computer", CardWidth, null, "\uE8D7", stack);
+            var activated = LicenceCard("This computer", CardWidth, null, Glyph.Licence, stack);
             activated.Controls.Add(InfoRow("Licensed to", LicenseService.LicensedName));
             activated.Controls.Add(InfoRow("Email", LicenseService.LicensedEmail));
             activated.Controls.Add(InfoRow("Activated", ActivatedOn()));
             activated.Controls.Add(InfoRow("Computer", MachineIdentity.Name));
             activated.Controls.Add(ButtonRow(
-                ActionButton("Find my licence key", PublisherLinks.FindKey, ButtonVariant.Secondary, "\uE721"),
+                ActionButton("Find my licence key", PublisherLinks.FindKey, ButtonVariant.Secondary, Glyph.Search),
                 ActionButton("Remove from this PC", () =>
                 {
                     if (!Confirm("Remove the licence from this computer? ZaltaVex will return to trial mode here. " +
@@ -1102,19 +1102,19 @@ public sealed class MainForm : Form
                     toast.ShowMessage("Licence removed from this computer.");
                     // The page is rebuilt so it shows the trial layout straight away.
                     ShowLicense();
-                }, ButtonVariant.Danger, "\uE74D")));
+                }, ButtonVariant.Danger, Glyph.Delete)));
         }
         else
         {
             // Order matters for a purchaser: get the key first, then activate.
             var buy = LicenceCard("1.  Buy a licence key", CardWidth,
                 "Purchase securely on the GaldaLin website. Your licence key appears on screen as " +
-                "soon as payment is confirmed, and you can look it up again at any time.", "\uE7BF", stack);
-            buy.Controls.Add(ButtonRow(ActionButton("Buy Key", PublisherLinks.Buy, ButtonVariant.Primary, "\uE7BF")));
+                "soon as payment is confirmed, and you can look it up again at any time.", Glyph.Cart, stack);
+            buy.Controls.Add(ButtonRow(ActionButton("Buy Key", PublisherLinks.Buy, ButtonVariant.Primary, Glyph.Cart)));
 
             var activate = LicenceCard("2.  Activate ZaltaVex", CardWidth,
                 "Enter the email address you used to buy and your licence key. An internet connection is needed " +
-                "once; after that ZaltaVex works fully offline.", "\uE8D7", stack);
+                "once; after that ZaltaVex works fully offline.", Glyph.Licence, stack);
             var panel = new ActivationPanel(false);
             panel.Activated += () =>
             {
@@ -1125,11 +1125,11 @@ public sealed class MainForm : Form
         }
 
         var help = LicenceCard("Need help?", CardWidth,
-            "Made by GaldaLin. We usually reply within one business day.", "\uE9CE", stack);
+            "Made by GaldaLin. We usually reply within one business day.", Glyph.Help, stack);
         help.Controls.Add(ButtonRow(
             ActionButton("Email info@galdalin.com.au", () => PublisherLinks.EmailSupport("ZaltaVex licence"),
-                ButtonVariant.Secondary, "\uE715"),
-            ActionButton("ZaltaVex website", () => PublisherLinks.Open(ZaltaVex.Services.AppConfiguration.Load().WebsiteUrl + "/zaltavex"), ButtonVariant.Ghost, "\uE774")));
+                ButtonVariant.Secondary, Glyph.Mail),
+            ActionButton("ZaltaVex website", () => PublisherLinks.Open(ZaltaVex.Services.AppConfiguration.Load().WebsiteUrl + "/zaltavex"), ButtonVariant.Ghost, Glyph.Globe)));
         Mount(page);
     }
 
@@ -1239,8 +1239,8 @@ public sealed class MainForm : Form
         if (syncServer is null)
         {
             var start = LicenceCard("Pair a phone", CardWidth,
-                syncMessage.Length > 0 ? syncMessage : "Start sync to show the pairing code.", "\uE895", stack);
-            start.Controls.Add(ButtonRow(ActionButton("Start sync", StartSync, ButtonVariant.Primary, "\uE895")));
+                syncMessage.Length > 0 ? syncMessage : "Start sync to show the pairing code.", Glyph.Refresh, stack);
+            start.Controls.Add(ButtonRow(ActionButton("Start sync", StartSync, ButtonVariant.Primary, Glyph.Refresh)));
             if (syncLog.Count > 0) start.Controls.Add(LogBox());
         }
         else
@@ -1249,7 +1249,7 @@ public sealed class MainForm : Form
             // later.
             var server = syncServer;
             var pair = LicenceCard("Scan this code with your phone", CardWidth,
-                "Open ZaltaVex Inspect, then Settings, then Sync with computer.", "\uE722", stack);
+                "Open ZaltaVex Inspect, then Settings, then Sync with computer.", Glyph.Camera, stack);
             var box = new PictureBox
             {
                 Size = new Size(300, 300), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White,
@@ -1269,10 +1269,10 @@ public sealed class MainForm : Form
                 Margin = new Padding(0, 4, 0, 10), UseMnemonic = false
             });
             pair.Controls.Add(ButtonRow(
-                ActionButton("Stop sync", () => { StopSync(); syncMessage = "Sync stopped."; syncLog.Add($"{DateTime.Now:h:mm:ss tt}   Sync stopped."); ShowSync(); }, ButtonVariant.Danger, "\uE72E"),
-                ActionButton("Copy pairing link", () => { Clipboard.SetText(server.PairingLink); toast.ShowMessage("Pairing link copied. Paste it into ZaltaVex Inspect if scanning is not possible."); }, ButtonVariant.Secondary, "\uE8A5")));
+                ActionButton("Stop sync", () => { StopSync(); syncMessage = "Sync stopped."; syncLog.Add($"{DateTime.Now:h:mm:ss tt}   Sync stopped."); ShowSync(); }, ButtonVariant.Danger, Glyph.Lock),
+                ActionButton("Copy pairing link", () => { Clipboard.SetText(server.PairingLink); toast.ShowMessage("Pairing link copied. Paste it into ZaltaVex Inspect if scanning is not possible."); }, ButtonVariant.Secondary, Glyph.Document)));
 
-            var log = LicenceCard("Activity", CardWidth, "What has happened in this sync.", "\uE823", stack);
+            var log = LicenceCard("Activity", CardWidth, "What has happened in this sync.", Glyph.Clock, stack);
             log.Controls.Add(LogBox());
             HowItWorks();
         }
@@ -1283,7 +1283,7 @@ public sealed class MainForm : Form
         {
             var how = LicenceCard("How it works", CardWidth,
                 "Nothing goes to the internet. Your phone and this computer talk directly, and the connection closes when you finish.",
-                "\uE946", stack);
+                Glyph.Info, stack);
             how.Controls.Add(new Label
             {
                 Text = "1. Make sure your phone is on the same Wi-Fi network as this computer.\n" +

@@ -74,7 +74,7 @@ public sealed class InspectionListItem : Control
         string row2 = $"{row.Suburb}  ·  {row.Date:ddd d MMM yyyy, h:mm tt}" +
                       (string.IsNullOrWhiteSpace(row.Inspector) ? "" : "  ·  " + row.Inspector);
         TextRenderer.DrawText(g, row2, Ui.Small, new Rectangle(68, 35, propWidth, 18), Ui.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-        using (var arrow = Ui.Icons(9)) TextRenderer.DrawText(g, "\uE76C", arrow, new Rectangle(Width - 28, 0, 20, Height), hover ? Ui.Blue : Ui.Subtle, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        using (var arrow = Ui.Icons(9)) TextRenderer.DrawText(g, Glyph.ChevronRight, arrow, new Rectangle(Width - 28, 0, 20, Height), hover ? Ui.Blue : Ui.Subtle, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         using var line = new Pen(Color.FromArgb(241, 245, 249));
         g.DrawLine(line, 68, Height - 1, Width - 10, Height - 1);
     }
@@ -134,7 +134,7 @@ public sealed class SidebarBrand : Control
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         var mark = new Rectangle(22, 24, 42, 42);
         using (var gb = new System.Drawing.Drawing2D.LinearGradientBrush(mark, Ui.Blue, Ui.Cyan, 45)) using (var path = RoundedPanel.Shape(mark, 10)) g.FillPath(gb, path);
-        using (var f = Ui.Icons(17)) TextRenderer.DrawText(g, "\uE80F", f, mark, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+        using (var f = Ui.Icons(17)) TextRenderer.DrawText(g, Glyph.Home, f, mark, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         using var name = new Font("Segoe UI Semibold", 15);
         TextRenderer.DrawText(g, "ZaltaVex", name, new Point(74, 22), Color.White);
         TextRenderer.DrawText(g, "by Harbourline Software", Ui.Small, new Point(76, 50), Color.FromArgb(125, 211, 252));

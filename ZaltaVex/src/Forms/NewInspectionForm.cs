@@ -18,7 +18,7 @@ public sealed class NewInspectionForm : ModernDialog
     /// property it only names it.
     /// </summary>
     public NewInspectionForm(List<Property>? properties, Property? property)
-        : base("New Inspection", property is null ? "Choose the property, type and date." : property.ToString(), "\uE9D5", new Size(720, 600))
+        : base("New Inspection", property is null ? "Choose the property, type and date." : property.ToString(), Glyph.Inspections, new Size(720, 600))
     {
         type = new SegmentedControl(["Entry", "Routine", "Exit", "Custom"], "Entry");
         typeHelp = new Label { AutoSize = true, ForeColor = Ui.Muted, Margin = new Padding(1, 8, 0, 0), UseMnemonic = false };
@@ -36,7 +36,7 @@ public sealed class NewInspectionForm : ModernDialog
         grid.Add("Inspector", inspector, 1);
         grid.Add("Notes", notes, 2, height: 90);
         Body.Controls.Add(grid);
-        var create = AddAction("Create Inspection", ButtonVariant.Primary, "\uE710");
+        var create = AddAction("Create Inspection", ButtonVariant.Primary, Glyph.Add);
         CancelButton = AddAction("Cancel", ButtonVariant.Secondary, null, DialogResult.Cancel);
         AcceptButton = create;
         create.Click += (_, _) =>

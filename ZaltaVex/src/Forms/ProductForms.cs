@@ -16,7 +16,7 @@ public sealed class OnboardingForm : Form
     private readonly ModernTextBox name = new(); private readonly ModernTextBox business = new(); private readonly ModernTextBox email = new();
     private readonly ModernTextBox phone = new(); private readonly ModernTextBox pin = new() { UseSystemPasswordChar = true }; private readonly ModernTextBox confirm = new() { UseSystemPasswordChar = true };
     private readonly ModernComboBox state = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly ModernButton next = Ui.Button("Next", ButtonVariant.Primary, "\uE72A"), back = Ui.Button("Back", ButtonVariant.Secondary, "\uE72B");
+    private readonly ModernButton next = Ui.Button("Next", ButtonVariant.Primary, Glyph.Forward), back = Ui.Button("Back", ButtonVariant.Secondary, Glyph.Back);
     private InputFrame? nameFrame, emailFrame, pinFrame, confirmFrame;
     private int step;
     /// <summary>
@@ -95,10 +95,10 @@ public sealed class OnboardingForm : Form
         switch (step)
         {
             case 0:
-                AddPoint(stack, "\uEC06", "Properties & inspections", "Record entry, routine and exit inspections room by room.");
-                AddPoint(stack, "\uEB9F", "Photo evidence", "Import photos; originals are copied and fingerprinted, never changed.");
-                AddPoint(stack, "\uE8AB", "Compare over time", "See the same room across any number of inspection dates.");
-                AddPoint(stack, "\uEA90", "Professional reports", "Create PDF reports to share with owners, agents or tenants.");
+                AddPoint(stack, Glyph.Properties, "Properties & inspections", "Record entry, routine and exit inspections room by room.");
+                AddPoint(stack, Glyph.Photo, "Photo evidence", "Import photos; originals are copied and fingerprinted, never changed.");
+                AddPoint(stack, Glyph.Compare, "Compare over time", "See the same room across any number of inspection dates.");
+                AddPoint(stack, Glyph.Pdf, "Professional reports", "Create PDF reports to share with owners, agents or tenants.");
                 stack.Controls.Add(new Label { Text = "ZaltaVex is made by GaldaLin · info@galdalin.example", ForeColor = Ui.Subtle, Font = Ui.Small, AutoSize = true, Margin = new(0, 10, 0, 0) });
                 break;
             case 1:
@@ -125,20 +125,20 @@ public sealed class OnboardingForm : Form
                 stack.Controls.Add(recoveryRow);
                 break;
             case 3:
-                AddPoint(stack, "\uED25", "Stored on this computer", "Your database and original evidence are kept under your Windows user profile.");
-                AddPoint(stack, "\uE73E", "Fingerprinted evidence", "Photos are copied and hashed (SHA-256) so later changes can be detected. A fingerprint doesn't prove when a photo was taken.");
-                AddPoint(stack, "\uEBC4", "Back up regularly", "Create backups from Backup & Restore and keep a copy somewhere other than this computer.");
+                AddPoint(stack, Glyph.Folder, "Stored on this computer", "Your database and original evidence are kept under your Windows user profile.");
+                AddPoint(stack, Glyph.Check, "Fingerprinted evidence", "Photos are copied and hashed (SHA-256) so later changes can be detected. A fingerprint doesn't prove when a photo was taken.");
+                AddPoint(stack, Glyph.Backup, "Back up regularly", "Create backups from Backup & Restore and keep a copy somewhere other than this computer.");
                 break;
             case 4:
-                AddPoint(stack, "\uE823", "14 days, every feature", "Your trial starts when you finish setup.");
-                AddPoint(stack, "\uE7BF", "Buy when you're ready", "When the trial ends, click Buy Key to purchase on the GaldaLin website, then enter your key under Licence.");
-                AddPoint(stack, "\uE72E", "Your data is always kept", "Nothing is deleted when the trial ends — you can still view every record.");
+                AddPoint(stack, Glyph.Clock, "14 days, every feature", "Your trial starts when you finish setup.");
+                AddPoint(stack, Glyph.Cart, "Buy when you're ready", "When the trial ends, click Buy Key to purchase on the GaldaLin website, then enter your key under Licence.");
+                AddPoint(stack, Glyph.Lock, "Your data is always kept", "Nothing is deleted when the trial ends — you can still view every record.");
                 break;
             case 5:
-                AddPoint(stack, "\uEC06", "1.  Add your first property", "Enter the address and details.");
-                AddPoint(stack, "\uE9D5", "2.  Create an inspection", "Choose Entry, Routine, Exit or Custom and a date.");
-                AddPoint(stack, "\uE722", "3.  Add photos room by room", "Record condition, cleanliness and observations.");
-                AddPoint(stack, "\uEA90", "4.  Compare and report", "Compare dates and create a PDF report.");
+                AddPoint(stack, Glyph.Properties, "1.  Add your first property", "Enter the address and details.");
+                AddPoint(stack, Glyph.Inspections, "2.  Create an inspection", "Choose Entry, Routine, Exit or Custom and a date.");
+                AddPoint(stack, Glyph.Camera, "3.  Add photos room by room", "Record condition, cleanliness and observations.");
+                AddPoint(stack, Glyph.Pdf, "4.  Compare and report", "Compare dates and create a PDF report.");
                 break;
         }
         body.Controls.Add(stack);
@@ -222,7 +222,7 @@ public sealed class OnboardingForm : Form
                 using var fill = new SolidBrush(active ? Color.White : completed ? Color.FromArgb(125, 211, 252) : Color.FromArgb(40, 70, 130));
                 g.FillEllipse(fill, dot);
                 if (completed)
-                    using (var tick = Ui.Icons(9F)) TextRenderer.DrawText(g, "\uE73E", tick, dot, Ui.Navy, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (var tick = Ui.Icons(9F)) TextRenderer.DrawText(g, Glyph.Check, tick, dot, Ui.Navy, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 else
                     using (var number = new Font("Segoe UI Semibold", 9F)) TextRenderer.DrawText(g, (i + 1).ToString(), number, dot, active ? Ui.Blue : Color.FromArgb(165, 190, 230), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 using var label = new Font(active ? "Segoe UI Semibold" : "Segoe UI", 10.5F);
@@ -251,20 +251,20 @@ public sealed class PhotoViewer : Form
         bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 62, Padding = new(16, 11, 16, 8), BackColor = Color.White };
         // Adding Count before the modulo keeps the index non-negative when going back from the
         // first photo, e.g. (0 − 1 + 5) % 5 = 4.
-        Add("Previous", () => { this.index = (this.index - 1 + evidence.Count) % evidence.Count; LoadPhoto(); }, "\uE72B");
-        Add("Next", () => { this.index = (this.index + 1) % evidence.Count; LoadPhoto(); }, "\uE72A");
-        Add("Fit / actual size", () => image.SizeMode = image.SizeMode == PictureBoxSizeMode.Zoom ? PictureBoxSizeMode.CenterImage : PictureBoxSizeMode.Zoom, "\uE9A6");
+        Add("Previous", () => { this.index = (this.index - 1 + evidence.Count) % evidence.Count; LoadPhoto(); }, Glyph.Back);
+        Add("Next", () => { this.index = (this.index + 1) % evidence.Count; LoadPhoto(); }, Glyph.Forward);
+        Add("Fit / actual size", () => image.SizeMode = image.SizeMode == PictureBoxSizeMode.Zoom ? PictureBoxSizeMode.CenterImage : PictureBoxSizeMode.Zoom, Glyph.Fit);
         // RotateFlip turns the loaded in-memory bitmap, not the file, and the rotation is lost
         // when another photo loads.
-        Add("Rotate view", () => { image.Image?.RotateFlip(RotateFlipType.Rotate90FlipNone); image.Invalidate(); }, "\uE7AD");
-        Add("Annotate", () => { using var editor = new AnnotationForm(evidence[this.index]); editor.ShowDialog(this); }, "\uE70F");
+        Add("Rotate view", () => { image.Image?.RotateFlip(RotateFlipType.Rotate90FlipNone); image.Invalidate(); }, Glyph.Rotate);
+        Add("Annotate", () => { using var editor = new AnnotationForm(evidence[this.index]); editor.ShowDialog(this); }, Glyph.Edit);
         Add("Export original", () =>
         {
             using var save = new SaveFileDialog { FileName = evidence[this.index].OriginalFileName };
             // Export copies the stored file byte for byte, so the exported file keeps the same
             // SHA-256 shown in the info panel; an existing file at the target is overwritten.
             if (save.ShowDialog(this) == DialogResult.OK) File.Copy(evidence[this.index].FilePath, save.FileName, true);
-        }, "\uE896", ButtonVariant.Primary);
+        }, Glyph.Download, ButtonVariant.Primary);
         // KeyPreview lets the form see Escape before the focused button consumes it; arrow keys
         // come through ProcessCmdKey below.
         KeyPreview = true;

@@ -28,20 +28,20 @@ var header=new Panel{Dock=DockStyle.Top,Height=84,BackColor=Ui.Pale};header.Cont
  panel.Controls.Add(dates);panel.Controls.Add(options);panel.Controls.Add(new Panel{Dock=DockStyle.Top,Height=8,BackColor=Color.White});panel.Controls.Add(new InputFrame(property){Dock=DockStyle.Top});panel.Controls.Add(Ui.Header("Report contents","Property and inspection dates"));
  var bar=new FlowLayoutPanel{Dock=DockStyle.Top,Height=56,WrapContents=false,BackColor=Ui.Pale};
  void Add(string text,EventHandler action,ButtonVariant variant,string glyph){var b=Ui.Button(text,variant,glyph);b.Height=40;b.Margin=new(0,0,10,0);b.Click+=action;bar.Controls.Add(b);}
- Add("Preview",(_,_)=>BuildPreview(),ButtonVariant.Secondary,"\uE890");
- Add("Save as PDF",async(_,_)=>await ExportPdf(),ButtonVariant.Primary,"\uEA90");
+ Add("Preview",(_,_)=>BuildPreview(),ButtonVariant.Secondary,Glyph.View);
+ Add("Save as PDF",async(_,_)=>await ExportPdf(),ButtonVariant.Primary,Glyph.Pdf);
  // Mono's preview swaps in its own print controller when it renders and keeps it, so Print puts the
  // document's own controller back first.
- Add("Print",(_,_)=>{if(!BuildPreview()||document is null)return;var printer=document.PrintController;using var d=new PrintDialog{Document=document,UseEXDialog=true};if(d.ShowDialog(FindForm())==DialogResult.OK){document.PrintController=printer;document.Print();}},ButtonVariant.Secondary,"\uE749");
+ Add("Print",(_,_)=>{if(!BuildPreview()||document is null)return;var printer=document.PrintController;using var d=new PrintDialog{Document=document,UseEXDialog=true};if(d.ShowDialog(FindForm())==DialogResult.OK){document.PrintController=printer;document.Print();}},ButtonVariant.Secondary,Glyph.Print);
  // The selection is copied before the await, and the form is disabled so it cannot change while
  // the file is built on a worker thread; a failure is logged and reported instead of escaping.
- Add("Save HTML",async(_,_)=>{if(property.SelectedItem is not Property selected||dates.CheckedItems.Count==0){notify("Select an inspection first.");return;}var chosen=dates.CheckedItems.Cast<Inspection>().ToList();Form? owner=FindForm();if(owner is not null)owner.Enabled=false;try{var path=await Task.Run(()=>new ReportService().CreateHistory(selected,chosen));notify($"Report saved: {Path.GetFileName(path)}");}catch(Exception ex){AppLog.Error("Save HTML report",ex);notify("The report could not be saved. "+ex.Message);}finally{if(owner is not null)owner.Enabled=true;}},ButtonVariant.Secondary,"\uE8A5");
- Add("Open PDF",(_,_)=>{if(lastPdf!=null&&File.Exists(lastPdf))Process.Start(new ProcessStartInfo(lastPdf){UseShellExecute=true});else notify("Generate a PDF first, or use Reports folder to find an existing file.");},ButtonVariant.Ghost,"\uE8A7");
- Add("Reports folder",(_,_)=>Process.Start(new ProcessStartInfo(Database.ReportsRoot){UseShellExecute=true}),ButtonVariant.Ghost,"\uED25");
+ Add("Save HTML",async(_,_)=>{if(property.SelectedItem is not Property selected||dates.CheckedItems.Count==0){notify("Select an inspection first.");return;}var chosen=dates.CheckedItems.Cast<Inspection>().ToList();Form? owner=FindForm();if(owner is not null)owner.Enabled=false;try{var path=await Task.Run(()=>new ReportService().CreateHistory(selected,chosen));notify($"Report saved: {Path.GetFileName(path)}");}catch(Exception ex){AppLog.Error("Save HTML report",ex);notify("The report could not be saved. "+ex.Message);}finally{if(owner is not null)owner.Enabled=true;}},ButtonVariant.Secondary,Glyph.Document);
+ Add("Open PDF",(_,_)=>{if(lastPdf!=null&&File.Exists(lastPdf))Process.Start(new ProcessStartInfo(lastPdf){UseShellExecute=true});else notify("Generate a PDF first, or use Reports folder to find an existing file.");},ButtonVariant.Ghost,Glyph.OpenExternal);
+ Add("Reports folder",(_,_)=>Process.Start(new ProcessStartInfo(Database.ReportsRoot){UseShellExecute=true}),ButtonVariant.Ghost,Glyph.Folder);
  var previewFrame=new RoundedPanel{Dock=DockStyle.Fill,Padding=new(12),Margin=new(0,0,16,0)};
  preview.BackColor=Color.FromArgb(241,245,249);
  var previewNav=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=50,BackColor=Color.White,Padding=new(0,8,0,0)};
- ModernButton prev=Ui.Button("Previous page",ButtonVariant.Secondary,"\uE72B"),next=Ui.Button("Next page",ButtonVariant.Secondary,"\uE72A");
+ ModernButton prev=Ui.Button("Previous page",ButtonVariant.Secondary,Glyph.Back),next=Ui.Button("Next page",ButtonVariant.Secondary,Glyph.Forward);
  // StartPage is not clamped to the page count here; Previous only stops at zero.
  prev.Click+=(_,_)=>preview.StartPage=Math.Max(0,preview.StartPage-1);next.Click+=(_,_)=>preview.StartPage++;
  previewNav.Controls.AddRange(new Control[]{prev,next});

@@ -60,7 +60,7 @@ public sealed class StepIndicator : Panel
             // A finished step shows a check glyph in place of its number.
             if (done)
                 using (var symbol = Ui.Icons(9))
-                    TextRenderer.DrawText(g, "\uE73E", symbol, badge, Color.White,
+                    TextRenderer.DrawText(g, Glyph.Check, symbol, badge, Color.White,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             else
                 using (var number = new Font("Segoe UI Semibold", 9))

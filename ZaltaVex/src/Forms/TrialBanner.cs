@@ -13,8 +13,8 @@ public sealed class TrialBanner : Panel
     {
         Dock = DockStyle.Top;
         Height = 50;
-        var buy = Ui.Button("Buy Key", ButtonVariant.Primary, "\uE7BF"); buy.Size = new Size(120, 36); buy.Click += (_, _) => PublisherLinks.Buy();
-        var enter = Ui.Button("Enter licence key", ButtonVariant.Secondary, "\uE8D7"); enter.Size = new Size(176, 36); enter.Click += (_, _) => EnterKeyRequested?.Invoke();
+        var buy = Ui.Button("Buy Key", ButtonVariant.Primary, Glyph.Cart); buy.Size = new Size(120, 36); buy.Click += (_, _) => PublisherLinks.Buy();
+        var enter = Ui.Button("Enter licence key", ButtonVariant.Secondary, Glyph.Licence); enter.Size = new Size(176, 36); enter.Click += (_, _) => EnterKeyRequested?.Invoke();
         // The panel flows right to left, so the first control added sits rightmost: "Enter licence
         // key" lands on the right edge and "Buy Key" to its left.
         actions.Controls.Add(enter); actions.Controls.Add(buy);
