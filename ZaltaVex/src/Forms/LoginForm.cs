@@ -59,11 +59,11 @@ public sealed class LoginForm : Form
         // Surrounding whitespace is trimmed from the recovery key before it is checked.
         if (!PinService.Verify(key.Trim(), Database.GetSetting("RecoveryHash", "")))
         { MessageBox.Show(this, "That recovery key wasn't recognised.", "ZaltaVex", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-        string? np = InputDialog.Ask(this, "Choose a new PIN", "New PIN (at least 4 characters)");
+        string? newPin = InputDialog.Ask(this, "Choose a new PIN", "New PIN (at least 4 characters)");
         // A cancelled or too-short new PIN leaves the old hash in place without any message.
-        if (np?.Length >= 4)
+        if (newPin?.Length >= 4)
         {
-            Database.SetSetting("PinHash", PinService.Hash(np));
+            Database.SetSetting("PinHash", PinService.Hash(newPin));
             MessageBox.Show(this, "PIN updated. Sign in with your new PIN.", "ZaltaVex", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }

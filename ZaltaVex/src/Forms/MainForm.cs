@@ -835,7 +835,7 @@ public sealed class MainForm : Form
     }
 
     /// <summary>One full-width, auto-sizing card with an icon, title and optional description.</summary>
-    private static FlowLayoutPanel LicenceCard(string title, int width, string? description = null,
+    private static FlowLayoutPanel SectionCard(string title, int width, string? description = null,
         string? glyph = null, FlowLayoutPanel? host = null)
     {
         // Equal minimum and maximum width fix the card width while height grows with its content.
@@ -917,7 +917,7 @@ public sealed class MainForm : Form
 
         // Status
         var last = Database.GetSetting("LastBackup", "");
-        var status = LicenceCard("Backup status", CardWidth,
+        var status = SectionCard("Backup status", CardWidth,
             string.IsNullOrEmpty(last)
                 ? "You haven't created a backup yet. We recommend backing up after every inspection."
                 : "Keep at least one recent backup somewhere other than this computer, such as a USB drive or cloud folder.",
@@ -926,7 +926,7 @@ public sealed class MainForm : Form
         status.Controls.Add(InfoRow("Data location", Database.Root));
 
         // Create
-        var create = LicenceCard("Create a backup", CardWidth,
+        var create = SectionCard("Create a backup", CardWidth,
             "Packages your database and every managed photo into a single ZIP file with a checksum manifest.",
             Glyph.Download, stack);
         // The click action is left empty because an async handler is attached below.
@@ -960,7 +960,7 @@ public sealed class MainForm : Form
             () => Process.Start(new ProcessStartInfo(Database.BackupRoot) { UseShellExecute = true }), ButtonVariant.Secondary, Glyph.Folder)));
 
         // Restore
-        var restore = LicenceCard("Restore", CardWidth,
+        var restore = SectionCard("Restore", CardWidth,
             "Replaces your current records with the contents of a backup. The backup is validated first and a safety copy of your current data is made automatically.",
             Glyph.Warning, stack);
         var restoreBtn = ActionButton("Restore from Backup…", () => { }, ButtonVariant.Secondary, Glyph.Refresh);
@@ -998,7 +998,7 @@ public sealed class MainForm : Form
         var page = Page("Settings", "Manage your profile, security and local workspace.", out var body);
         var stack = CardStack(body);
 
-        var profile = LicenceCard("Profile", CardWidth,
+        var profile = SectionCard("Profile", CardWidth,
             "Your name is used as the default inspector and appears on reports.", Glyph.Person, stack);
         var name = new ModernTextBox { Text = Database.GetSetting("ProfileName", "") };
         var business = new ModernTextBox { Text = Database.GetSetting("BusinessName", "") };
@@ -1032,7 +1032,7 @@ public sealed class MainForm : Form
             toast.ShowMessage("Profile saved.");
         }, ButtonVariant.Primary, Glyph.Save)));
 
-        var security = LicenceCard("Security", CardWidth,
+        var security = SectionCard("Security", CardWidth,
             "Your PIN protects access to ZaltaVex on this computer. It is salted and hashed locally and never sent anywhere.",
             Glyph.Lock, stack);
         security.Controls.Add(ButtonRow(ActionButton("Change PIN", () =>
@@ -1041,7 +1041,7 @@ public sealed class MainForm : Form
             if (form.ShowDialog(this) == DialogResult.OK) toast.ShowMessage("PIN updated.");
         }, ButtonVariant.Secondary, Glyph.Lock)));
 
-        var diagnostics = LicenceCard("Data & diagnostics", CardWidth,
+        var diagnostics = SectionCard("Data & diagnostics", CardWidth,
             "Your records stay on this Windows computer unless you export or back them up.", Glyph.Folder, stack);
         diagnostics.Controls.Add(InfoRow("Data folder", Database.Root));
         diagnostics.Controls.Add(ButtonRow(
@@ -1054,7 +1054,7 @@ public sealed class MainForm : Form
                 Process.Start(new ProcessStartInfo(logs) { UseShellExecute = true });
             }, ButtonVariant.Secondary, Glyph.Document)));
 
-        var about = LicenceCard("About ZaltaVex", CardWidth, null, Glyph.Info, stack);
+        var about = SectionCard("About ZaltaVex", CardWidth, null, Glyph.Info, stack);
         about.Controls.Add(InfoRow("Product", "ZaltaVex Professional"));
         about.Controls.Add(InfoRow("Version", ZaltaVex.Services.Publisher.Version));
         about.Controls.Add(InfoRow("Licence", LicenseService.StatusText));
@@ -1085,7 +1085,7 @@ public sealed class MainForm : Form
 
         if (state == LicenceState.Activated)
         {
-            var activated = LicenceCard("This computer", CardWidth, null, Glyph.Licence, stack);
+            var activated = SectionCard("This computer", CardWidth, null, Glyph.Licence, stack);
             activated.Controls.Add(InfoRow("Licensed to", LicenseService.LicensedName));
             activated.Controls.Add(InfoRow("Email", LicenseService.LicensedEmail));
             activated.Controls.Add(InfoRow("Activated", ActivatedOn()));
@@ -1107,12 +1107,12 @@ public sealed class MainForm : Form
         else
         {
             // Order matters for a purchaser: get the key first, then activate.
-            var buy = LicenceCard("1.  Buy a licence key", CardWidth,
+            var buy = SectionCard("1.  Buy a licence key", CardWidth,
                 "Purchase securely on the GaldaLin website. Your licence key appears on screen as " +
                 "soon as payment is confirmed, and you can look it up again at any time.", Glyph.Cart, stack);
             buy.Controls.Add(ButtonRow(ActionButton("Buy Key", PublisherLinks.Buy, ButtonVariant.Primary, Glyph.Cart)));
 
-            var activate = LicenceCard("2.  Activate ZaltaVex", CardWidth,
+            var activate = SectionCard("2.  Activate ZaltaVex", CardWidth,
                 "Enter the email address you used to buy and your licence key. An internet connection is needed " +
                 "once; after that ZaltaVex works fully offline.", Glyph.Licence, stack);
             var panel = new ActivationPanel(false);
@@ -1124,7 +1124,7 @@ public sealed class MainForm : Form
             activate.Controls.Add(panel);
         }
 
-        var help = LicenceCard("Need help?", CardWidth,
+        var help = SectionCard("Need help?", CardWidth,
             "Made by GaldaLin. We usually reply within one business day.", Glyph.Help, stack);
         help.Controls.Add(ButtonRow(
             ActionButton("Email info@galdalin.com.au", () => PublisherLinks.EmailSupport("ZaltaVex licence"),
@@ -1238,7 +1238,7 @@ public sealed class MainForm : Form
 
         if (syncServer is null)
         {
-            var start = LicenceCard("Pair a phone", CardWidth,
+            var start = SectionCard("Pair a phone", CardWidth,
                 syncMessage.Length > 0 ? syncMessage : "Start sync to show the pairing code.", Glyph.Refresh, stack);
             start.Controls.Add(ButtonRow(ActionButton("Start sync", StartSync, ButtonVariant.Primary, Glyph.Refresh)));
             if (syncLog.Count > 0) start.Controls.Add(LogBox());
@@ -1248,7 +1248,7 @@ public sealed class MainForm : Form
             // The current server is captured so the copy button still uses it if the field changes
             // later.
             var server = syncServer;
-            var pair = LicenceCard("Scan this code with your phone", CardWidth,
+            var pair = SectionCard("Scan this code with your phone", CardWidth,
                 "Open ZaltaVex Inspect, then Settings, then Sync with computer.", Glyph.Camera, stack);
             var box = new PictureBox
             {
@@ -1272,7 +1272,7 @@ public sealed class MainForm : Form
                 ActionButton("Stop sync", () => { StopSync(); syncMessage = "Sync stopped."; syncLog.Add($"{DateTime.Now:h:mm:ss tt}   Sync stopped."); ShowSync(); }, ButtonVariant.Danger, Glyph.Lock),
                 ActionButton("Copy pairing link", () => { Clipboard.SetText(server.PairingLink); toast.ShowMessage("Pairing link copied. Paste it into ZaltaVex Inspect if scanning is not possible."); }, ButtonVariant.Secondary, Glyph.Document)));
 
-            var log = LicenceCard("Activity", CardWidth, "What has happened in this sync.", Glyph.Clock, stack);
+            var log = SectionCard("Activity", CardWidth, "What has happened in this sync.", Glyph.Clock, stack);
             log.Controls.Add(LogBox());
             HowItWorks();
         }
@@ -1281,7 +1281,7 @@ public sealed class MainForm : Form
 
         void HowItWorks()
         {
-            var how = LicenceCard("How it works", CardWidth,
+            var how = SectionCard("How it works", CardWidth,
                 "Nothing goes to the internet. Your phone and this computer talk directly, and the connection closes when you finish.",
                 Glyph.Info, stack);
             how.Controls.Add(new Label

@@ -58,7 +58,7 @@ static class Ui
  public static Panel Stat(string value,string caption,string glyph)=>new KpiCard(value,caption,glyph,Blue,BlueSoft){Size=new Size(205,108)};
  public static Label Section(string text)=>new(){Text=text,UseMnemonic=false,Font=H2,ForeColor=Text,AutoSize=true,Margin=new Padding(8,10,8,8)};
  // `Muted` is the colour field, so the builder takes a distinct name.
- public static Label Muted_(string text, int maxWidth = 600) => new() { Text = text, AutoSize = true, MaximumSize = new Size(maxWidth, 0), ForeColor = Muted, UseMnemonic = false };
+ public static Label MutedLabel(string text, int maxWidth = 600) => new() { Text = text, AutoSize = true, MaximumSize = new Size(maxWidth, 0), ForeColor = Muted, UseMnemonic = false };
  public static void Theme(Form form)
  {
   var icon=Path.Combine(AppContext.BaseDirectory,"Assets","zaltavex.ico");

@@ -44,7 +44,7 @@ public static class BackupService
  }
  public static void Restore(string archive)
  {
-  var msg=Validate(archive);
+  var manifest=Validate(archive);
   var temp=Path.Combine(Database.Root,"Restore_"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(temp);string? oldDb=null,oldEv=null;
   try
   {
@@ -61,10 +61,10 @@ public static class BackupService
    // Stored evidence paths point into the source machine's Evidence folder; each is rebased onto
    // this installation's EvidenceRoot, and any path that escapes that folder or names a file
    // absent from the archive rejects the whole restore before the live data is touched.
-   c.CommandText="SELECT Id,FilePath FROM Evidence WHERE FilePath<>''";var updates=new List<(long,string)>();using(var r=c.ExecuteReader())while(r.Read())updates.Add((r.GetInt64(0),r.GetString(1)));foreach(var (id,path) in updates){var rel=Path.GetRelativePath(Path.Combine(msg.SourceRoot,"Evidence"),path);if(rel.StartsWith("..")||Path.IsPathRooted(rel))throw new InvalidDataException("Evidence path is outside the managed backup.");var dest=Path.Combine(Database.EvidenceRoot,rel);if(!File.Exists(Path.Combine(temp,"Evidence",rel)))throw new InvalidDataException("Evidence file is missing from backup.");c.CommandText="UPDATE Evidence SET FilePath=$p WHERE Id=$i";c.Parameters.Clear();c.Parameters.AddWithValue("$p",dest);c.Parameters.AddWithValue("$i",id);c.ExecuteNonQuery();}
+   c.CommandText="SELECT Id,FilePath FROM Evidence WHERE FilePath<>''";var updates=new List<(long,string)>();using(var r=c.ExecuteReader())while(r.Read())updates.Add((r.GetInt64(0),r.GetString(1)));foreach(var (id,path) in updates){var rel=Path.GetRelativePath(Path.Combine(manifest.SourceRoot,"Evidence"),path);if(rel.StartsWith("..")||Path.IsPathRooted(rel))throw new InvalidDataException("Evidence path is outside the managed backup.");var dest=Path.Combine(Database.EvidenceRoot,rel);if(!File.Exists(Path.Combine(temp,"Evidence",rel)))throw new InvalidDataException("Evidence file is missing from backup.");c.CommandText="UPDATE Evidence SET FilePath=$p WHERE Id=$i";c.Parameters.Clear();c.Parameters.AddWithValue("$p",dest);c.Parameters.AddWithValue("$i",id);c.ExecuteNonQuery();}
    // Cover photo paths live inside the Details JSON, so they are rebased the same way; an empty
    // path is left as is, and a null JSON value becomes default details.
-   c.Parameters.Clear();c.CommandText="SELECT Id,Details FROM Properties";var props=new List<(long Id,PropertyDetails Details)>();using(var r=c.ExecuteReader())while(r.Read())props.Add((r.GetInt64(0),JsonSerializer.Deserialize<PropertyDetails>(r.GetString(1))??new()));foreach(var(id,d)in props){if(d.CoverPhotoPath.Length>0){var rel=Path.GetRelativePath(Path.Combine(msg.SourceRoot,"Evidence"),d.CoverPhotoPath);if(rel.StartsWith("..")||Path.IsPathRooted(rel))throw new InvalidDataException("Invalid property image path.");d.CoverPhotoPath=Path.Combine(Database.EvidenceRoot,rel);c.CommandText="UPDATE Properties SET Details=$d WHERE Id=$i";c.Parameters.Clear();c.Parameters.AddWithValue("$d",JsonSerializer.Serialize(d));c.Parameters.AddWithValue("$i",id);c.ExecuteNonQuery();}}}}
+   c.Parameters.Clear();c.CommandText="SELECT Id,Details FROM Properties";var props=new List<(long Id,PropertyDetails Details)>();using(var r=c.ExecuteReader())while(r.Read())props.Add((r.GetInt64(0),JsonSerializer.Deserialize<PropertyDetails>(r.GetString(1))??new()));foreach(var(id,d)in props){if(d.CoverPhotoPath.Length>0){var rel=Path.GetRelativePath(Path.Combine(manifest.SourceRoot,"Evidence"),d.CoverPhotoPath);if(rel.StartsWith("..")||Path.IsPathRooted(rel))throw new InvalidDataException("Invalid property image path.");d.CoverPhotoPath=Path.Combine(Database.EvidenceRoot,rel);c.CommandText="UPDATE Properties SET Details=$d WHERE Id=$i";c.Parameters.Clear();c.Parameters.AddWithValue("$d",JsonSerializer.Serialize(d));c.Parameters.AddWithValue("$i",id);c.ExecuteNonQuery();}}}}
    // Snapshot the live database before replacing it; the copy is valid for
    // disaster recovery but cannot purport to be private credential state.
    var safetyPath=Path.Combine(Database.BackupRoot,$"Safety_{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.zip");

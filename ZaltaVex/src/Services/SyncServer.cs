@@ -163,9 +163,9 @@ public sealed class SyncServer : IAsyncDisposable
             Convert.ToHexString(SHA256.HashData(certificate.RawData)).ToLowerInvariant(),
             new string(desktopName.Where(c => !char.IsControl(c)).Take(40).ToArray()));
 
-        var ui = WebApplication.CreateSlimBuilder();
-        ui.Logging.ClearProviders();
-        ui.WebHost.ConfigureKestrel(k =>
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(k =>
         {
             k.AddServerHeader = false;
             // 64 MiB for a staged file plus 1 KiB of slack; JSON bodies are capped separately at 8
@@ -177,14 +177,14 @@ public sealed class SyncServer : IAsyncDisposable
             foreach (var ip in addresses)
                 k.Listen(ip, port, o => o.UseHttps(certificate));
         });
-        ui.Services.ConfigureHttpJsonOptions(o =>
+        builder.Services.ConfigureHttpJsonOptions(o =>
         {
             o.SerializerOptions.PropertyNamingPolicy = SyncJson.Options.PropertyNamingPolicy;
             foreach (var converter in SyncJson.Options.Converters)
                 o.SerializerOptions.Converters.Add(converter);
         });
 
-        var app = ui.Build();
+        var app = builder.Build();
         var server = new SyncServer(app, certificate, pairing,
             System.Text.Encoding.ASCII.GetBytes(token), canWrite,
             pairingWindow ?? TimeSpan.FromMinutes(15));
