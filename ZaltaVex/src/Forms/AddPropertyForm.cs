@@ -29,7 +29,7 @@ public sealed class AddPropertyForm : ModernDialog
         id = p?.Id ?? 0; MinimumSize = new(880, 640);
         // A new property starts from empty details; an edited one loads its stored details, and
         // IsArchived and the cover path carry through unchanged into Details.
-        var d = p == null ? new PropertyDetails() : new ZaltaVex.Services.WorkspaceService().Details(p.Id); archived = d.IsArchived; cover = d.CoverPhotoPath;
+        var d = p == null ? new PropertyDetails() : new Services.WorkspaceService().Details(p.Id); archived = d.IsArchived; cover = d.CoverPhotoPath;
         // A stored state not in the list leaves nothing selected.
         state.Items.AddRange(["ACT", "NSW", "NT", "QLD", "SA", "TAS", "VIC", "WA"]); state.SelectedItem = p?.State ?? Database.GetSetting("DefaultState", "QLD");
         type.Items.AddRange(["House", "Unit", "Apartment", "Townhouse", "Duplex", "Villa", "Studio", "Commercial", "Other"]);

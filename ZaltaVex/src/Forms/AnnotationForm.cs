@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using ZaltaVex.Data;
 using ZaltaVex.Models;
 using ZaltaVex.Services;

@@ -21,7 +21,7 @@ public sealed class CalendarPage : UserControl
     public CalendarPage(Action<Property, Inspection> open)
     {
         this.open = open;
-        this.BackColor = Ui.Pale;
+        BackColor = Ui.Pale;
         Padding = new Padding(32, 26, 32, 24);
 
         // Holds the first day of the displayed month, never another day.

@@ -25,7 +25,7 @@ public sealed class MainForm : Form
     {
         Ui.Theme(this);
         Text = "ZaltaVex Professional "
-            + ZaltaVex.Services.Publisher.Version + " — Made by GaldaLin";
+            + Publisher.Version + " — Made by GaldaLin";
         WindowState = FormWindowState.Maximized;
         MinimumSize = new Size(1200, 780);
         ClientSize = new Size(1440, 900);
@@ -1056,7 +1056,7 @@ public sealed class MainForm : Form
 
         var about = SectionCard("About ZaltaVex", CardWidth, null, Glyph.Info, stack);
         about.Controls.Add(InfoRow("Product", "ZaltaVex Professional"));
-        about.Controls.Add(InfoRow("Version", ZaltaVex.Services.Publisher.Version));
+        about.Controls.Add(InfoRow("Version", Publisher.Version));
         about.Controls.Add(InfoRow("Licence", LicenseService.StatusText));
         about.Controls.Add(InfoRow("Publisher", "GaldaLin"));
         about.Controls.Add(InfoRow("Support", "info@galdalin.com.au"));
@@ -1069,7 +1069,7 @@ public sealed class MainForm : Form
         });
         about.Controls.Add(ButtonRow(
             ActionButton("Email support", () => PublisherLinks.EmailSupport("ZaltaVex support"), ButtonVariant.Secondary, Glyph.Mail),
-            ActionButton("Visit website", () => PublisherLinks.Open(ZaltaVex.Services.AppConfiguration.Load().WebsiteUrl + "/zaltavex"), ButtonVariant.Ghost, Glyph.Globe)));
+            ActionButton("Visit website", () => PublisherLinks.Open(AppConfiguration.Load().WebsiteUrl + "/zaltavex"), ButtonVariant.Ghost, Glyph.Globe)));
 
         Mount(page);
     }
@@ -1129,7 +1129,7 @@ public sealed class MainForm : Form
         help.Controls.Add(ButtonRow(
             ActionButton("Email info@galdalin.com.au", () => PublisherLinks.EmailSupport("ZaltaVex licence"),
                 ButtonVariant.Secondary, Glyph.Mail),
-            ActionButton("ZaltaVex website", () => PublisherLinks.Open(ZaltaVex.Services.AppConfiguration.Load().WebsiteUrl + "/zaltavex"), ButtonVariant.Ghost, Glyph.Globe)));
+            ActionButton("ZaltaVex website", () => PublisherLinks.Open(AppConfiguration.Load().WebsiteUrl + "/zaltavex"), ButtonVariant.Ghost, Glyph.Globe)));
         Mount(page);
     }
 

@@ -1,5 +1,3 @@
-using System.Drawing.Drawing2D;
-
 namespace ZaltaVex.Forms;
 
 /// <summary>A DataGridView with hover highlight, status pills and no wasted colour.</summary>

@@ -1,29 +1,9 @@
-using System.Collections;
-using System.Collections.Generic;
-using System.Data.Common;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Drawing.Printing;
-using System.IO.Compression;
-using System.IO;
 using System.Net;
-using System.Net.Mail;
-using System.Net.Sockets;
-using System.Net.Http.Json;
 using System.Text;
-using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Threading;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32;
-using Application = System.Windows.Forms.Application;
-using Panel = System.Windows.Forms.Panel;
 using ZaltaVex.Data;
 using ZaltaVex.Forms;
 using ZaltaVex.Models;
-using ZaltaVex.Services;
 
 namespace ZaltaVex.Services;
 

@@ -1,6 +1,4 @@
 namespace ZaltaVex.Services;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using ZaltaVex.Data;
 using ZaltaVex.Models;
