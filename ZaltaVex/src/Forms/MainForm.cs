@@ -1312,14 +1312,13 @@ public sealed class MainForm : Form
 
     private TextBox LogBox()
     {
-        var box = new TextBox
+        return new TextBox
         {
             Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
             Width = 800, Height = 150, BackColor = Ui.Pale, BorderStyle = BorderStyle.FixedSingle,
             Font = Ui.Small, Text = string.Join(Environment.NewLine, syncLog.AsEnumerable().Reverse().Take(60)),
             Margin = new Padding(0, 6, 0, 0), AccessibleName = "Sync activity"
         };
-        return box;
     }
 
 }
